@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Jaltatec.Models;
+using Jaltatec.Views;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,16 +43,13 @@ namespace Jaltatec.Services
                             Cost = g.Sum(x => x.Quantity * x.Product.PurchasePrice)
                         })
                         .ToList()
-                        .Select(x => new SyncProfitability
+                        .Select(x => new ProductProfitability
                         {
                             ProductName = x.ProductName,
                             QtySold = x.TotalQty,
 
                             TotalRevenue = x.Revenue,
                             TotalCost = x.Cost,
-
-                            // صافي الربح = الدخل - الخرج (شفاف 100%)
-                            NetProfit = x.Revenue - x.Cost
                         })
                         .OrderByDescending(x => x.NetProfit) // الأكثر ربحاً بالفلوس وليس بالنسبة بس
                         .Take(30)
@@ -64,7 +62,7 @@ namespace Jaltatec.Services
                     .Where(p => p.CurrentStock > 0 && (p.IsService == false || p.IsService == null))
                     .ToList(); // Fetch to memory because LINQ to Entities cannot translate DateTime.Now - p.CreatedAt
 
-                aiReport.DeadStock = new List<SyncDeadStock>();
+                aiReport.DeadStock = new List<DeadStockItem>();
 
                 foreach (var p in sellableProducts)
                 {
@@ -91,13 +89,12 @@ namespace Jaltatec.Services
                         // are whole days, truncated.
                         string daysSinceLastSale = lastSaleDate == null ? "لم يباع أبداً" : $"{(DateTime.Now - lastSaleDate.Value).Days} يوم";
 
-                        aiReport.DeadStock.Add(new SyncDeadStock
+                        aiReport.DeadStock.Add(new DeadStockItem
                         {
                             ProductName = p.ProductName,
                             CurrentStock = p.CurrentStock ?? 0,
                             UnitCost = p.PurchasePrice,
                             DaysSinceLastSale = daysSinceLastSale,
-                            FrozenCapital = (p.CurrentStock ?? 0) * p.PurchasePrice
                         });
                     }
                 }
@@ -126,7 +123,7 @@ namespace Jaltatec.Services
 
                 // Example: 300 out of a total of 1200 gives 25. Whenever any expense exists, the
                 // percentages add up to about 100.
-                aiReport.Expenses = expensesRaw.Select(x => new SyncExpense
+                aiReport.Expenses = expensesRaw.Select(x => new ExpenseItem
                 {
                     ExpenseName = x.Name,
                     Amount = x.Total,
@@ -228,7 +225,7 @@ namespace Jaltatec.Services
                     })
                     .ToList();
 
-                aiReport.FraudAlerts = new List<SyncFraud>();
+                aiReport.FraudAlerts = new List<FraudAlertModel>();
 
                 foreach (var item in suspiciousUsers)
                 {
@@ -259,7 +256,7 @@ namespace Jaltatec.Services
 
                     if (risk != "عادي")
                     {
-                        aiReport.FraudAlerts.Add(new SyncFraud
+                        aiReport.FraudAlerts.Add(new FraudAlertModel
                         {
                             EmployeeName = item.User,
                             ActionTypeDisplay = displayType,
@@ -299,7 +296,7 @@ namespace Jaltatec.Services
                     .Where(p => p.IsComposite == true || compositeProductIds.Contains(p.ProductId))
                     .ToList();
 
-                aiReport.InventoryPredictions = new List<SyncPrediction>();
+                aiReport.InventoryPredictions = new List<InventoryPredictionModel>();
 
                 foreach (var p in normalProducts)
                 {
@@ -323,7 +320,7 @@ namespace Jaltatec.Services
 
                     decimal avgDaily = totalSold30 / (decimal)daySpan;
 
-                    var pred = new SyncPrediction
+                    var pred = new InventoryPredictionModel
                     {
                         ProductId = p.ProductId,
                         ProductName = p.ProductName,
@@ -435,7 +432,7 @@ namespace Jaltatec.Services
 
                     // Composites hold no stock of their own, so their coverage comes only from the
                     // limiting component.
-                    var pred = new SyncPrediction
+                    var pred = new InventoryPredictionModel
                     {
                         ProductId = cp.ProductId,
                         ProductName = cp.ProductName,

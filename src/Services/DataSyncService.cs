@@ -28,7 +28,7 @@ namespace Jaltatec.Services
 
                 var context = new OperaPosDbContext();
 
-                string currencySymbol = context.AppSettings.AsNoTracking().FirstOrDefault(s => s.SettingKey == "CurrencySymbol")?.SettingValue ?? "ر.ي";
+                string currencySymbol = context.AppSettings.AsNoTracking().FirstOrDefault()?.CurrencySymbol ?? "ر.ي";
 
                 // This is null when building the summary failed, because that method shows its own
                 // message and returns null.
@@ -63,11 +63,11 @@ namespace Jaltatec.Services
                 // 1. المبيعات الحقيقية اليوم مقابل الفواتير الواردة
                 decimal grossSales = context.InvoiceHeaders.AsNoTracking()
                     .Where(i => i.InvoiceDate >= today && i.InvoiceDate < tomorrow && i.TransactionType == "Sale" && i.Status == "Completed")
-                    .Sum(i => i.TotalAmount) ?? 0m;
+                    .Sum(i => i.TotalAmount);
 
                 decimal returnsVal = context.InvoiceHeaders.AsNoTracking()
                     .Where(i => i.InvoiceDate >= today && i.InvoiceDate < tomorrow && i.TransactionType == "Return" && i.Status == "Completed")
-                    .Sum(i => i.TotalAmount) ?? 0m;
+                    .Sum(i => i.TotalAmount);
 
                 // Returns are added rather than subtracted, so this nets them out only when return
                 // totals are stored as negative amounts, e.g. 1000 + (-200) = 800.
@@ -125,11 +125,11 @@ namespace Jaltatec.Services
                 // 6. المقارنة التعدديّة: أمس الفعلي مقابل اليوم (صافي الإيرادات)
                 decimal yesterdayGross = context.InvoiceHeaders.AsNoTracking()
                     .Where(i => i.InvoiceDate >= yesterday && i.InvoiceDate < today && i.TransactionType == "Sale" && i.Status == "Completed")
-                    .Sum(i => i.TotalAmount) ?? 0m;
+                    .Sum(i => i.TotalAmount);
 
                 decimal yesterdayReturns = context.InvoiceHeaders.AsNoTracking()
                     .Where(i => i.InvoiceDate >= yesterday && i.InvoiceDate < today && i.TransactionType == "Return" && i.Status == "Completed")
-                    .Sum(i => i.TotalAmount) ?? 0m;
+                    .Sum(i => i.TotalAmount);
 
                 decimal yesterdayNetSales = yesterdayGross + yesterdayReturns;
 
@@ -169,7 +169,7 @@ namespace Jaltatec.Services
                     .Include(i => i.User)
                     .Where(i => i.InvoiceDate >= today && i.InvoiceDate < tomorrow && i.Status == "Completed")
                     .GroupBy(i => i.User.FullName)
-                    .Select(g => new { Name = g.Key, NetTotal = g.Sum(i => i.TotalAmount) ?? 0m })
+                    .Select(g => new { Name = g.Key, NetTotal = g.Sum(i => i.TotalAmount) })
                     .OrderByDescending(x => x.NetTotal)
                     .FirstOrDefault();
 

@@ -51,11 +51,11 @@ namespace Jaltatec.Views
                     // 1. حساب المبيعات الصافية لليوم (مبيعات - مرتجعات)
                     decimal todaySales = db.InvoiceHeaders
                         .Where(i => i.InvoiceDate >= today && i.InvoiceDate < tomorrow && i.TransactionType == "Sale" && i.Status == "Completed")
-                        .Sum(i => i.TotalAmount ?? 0);
+                        .Sum(i => i.TotalAmount);
 
                     decimal todayReturns = db.InvoiceHeaders
                         .Where(i => i.InvoiceDate >= today && i.InvoiceDate < tomorrow && i.TransactionType == "Return" && i.Status == "Completed")
-                        .Sum(i => i.TotalAmount ?? 0);
+                        .Sum(i => i.TotalAmount);
 
                     // Return totals are added, not subtracted, so they are stored as negative
                     // amounts. For example, sales 1000 and returns -150 give net 850.
@@ -142,8 +142,8 @@ namespace Jaltatec.Views
                     // ====================================================================
 
                     // 1. حساب صافي مبيعات الأمس
-                    decimal yesterdaySales = db.InvoiceHeaders.Where(i => i.InvoiceDate >= yesterday && i.InvoiceDate < today && i.TransactionType == "Sale" && i.Status == "Completed").Sum(i => i.TotalAmount ?? 0);
-                    decimal yesterdayReturns = db.InvoiceHeaders.Where(i => i.InvoiceDate >= yesterday && i.InvoiceDate < today && i.TransactionType == "Return" && i.Status == "Completed").Sum(i => i.TotalAmount ?? 0);
+                    decimal yesterdaySales = db.InvoiceHeaders.Where(i => i.InvoiceDate >= yesterday && i.InvoiceDate < today && i.TransactionType == "Sale" && i.Status == "Completed").Sum(i => i.TotalAmount);
+                    decimal yesterdayReturns = db.InvoiceHeaders.Where(i => i.InvoiceDate >= yesterday && i.InvoiceDate < today && i.TransactionType == "Return" && i.Status == "Completed").Sum(i => i.TotalAmount);
                     decimal yesterdayNetSales = yesterdaySales + yesterdayReturns;
 
                     // 2. بناء جملة المبيعات والأرباح
@@ -186,7 +186,7 @@ namespace Jaltatec.Views
                         .Include(i => i.User)
                         .Where(i => i.InvoiceDate >= today && i.InvoiceDate < tomorrow && i.Status == "Completed")
                         .GroupBy(i => i.User.FullName)
-                        .Select(g => new { Name = g.Key, NetTotal = g.Sum(i => i.TotalAmount ?? 0) })
+                        .Select(g => new { Name = g.Key, NetTotal = g.Sum(i => i.TotalAmount) })
                         .OrderByDescending(x => x.NetTotal)
                         .FirstOrDefault();
 

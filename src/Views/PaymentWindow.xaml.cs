@@ -461,7 +461,7 @@ namespace Jaltatec.Views
         public decimal DisplayPrice { get; set; }
     }
 
-    public class CartItem
+    public class CartItem : System.ComponentModel.INotifyPropertyChanged
     {
         public int ProductID { get; set; }
         public string ProductName { get; set; } = null!;
@@ -499,11 +499,5 @@ namespace Jaltatec.Views
 
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
-    }
-
-    public class CategoryDisplay
-    {
-        public int CategoryID { get; set; }
-        public string CategoryName { get; set; } = null!;
     }
 }
