@@ -12,7 +12,7 @@ namespace Jaltatec.Helpers
     {
         // روابط التحديث
         public static string CurrentVersion = "1.0.0";
-        private const string VersionFileUrl = "Please update ulr Version on UpdateManager.cs";
+        private static string VersionFileUrl => Properties.Settings.Default.UpdateVersionFileUrl;
 
         public static async Task<string> CheckForUpdates()
         {

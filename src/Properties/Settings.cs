@@ -14,6 +14,27 @@ namespace Jaltatec.Properties
         [DefaultSettingValue(@"Server=.\SQLEXPRESS;Database=JaltaTec;Trusted_Connection=True;TrustServerCertificate=True;")]
         public string ConnectionString => (string)this[nameof(ConnectionString)];
 
+        // عناوين الخوادم السحابية
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("https://sync.example")]
+        public string SyncServerUrl => (string)this[nameof(SyncServerUrl)];
+
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("https://licensing.example")]
+        public string LicensingServerUrl => (string)this[nameof(LicensingServerUrl)];
+
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("https://branch-cloud.example")]
+        public string BranchCloudUrl => (string)this[nameof(BranchCloudUrl)];
+
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("https://pos-cloud.example")]
+        public string PosCloudUrl => (string)this[nameof(PosCloudUrl)];
+
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("Please update ulr Version on UpdateManager.cs")]
+        public string UpdateVersionFileUrl => (string)this[nameof(UpdateVersionFileUrl)];
+
         // الطابعة المختارة من شاشة الإعدادات (لكل مستخدم)
         [UserScopedSetting]
         [DefaultSettingValue("")]

@@ -14,10 +14,10 @@ namespace Jaltatec.Services
 {
     public partial class DataSyncService
     {
-        private readonly string ApiUrl = "https://sync.example/api/sync-data";
+        private readonly string ApiUrl = Properties.Settings.Default.SyncServerUrl + "/api/sync-data";
          public async Task PullCatalogAsync()
         {
-            string url = "https://sync.example/api/pull-catalog"; 
+            string url = Properties.Settings.Default.SyncServerUrl + "/api/pull-catalog"; 
             string cloudKeyPath = Jaltatec.Helpers.AppPaths.GetCloudKeyPath();
             
             // Without a key file no request is made.

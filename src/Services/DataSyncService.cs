@@ -50,6 +50,33 @@ namespace Jaltatec.Services
             }
         }
 
+        /// <summary>
+        /// يأخذ نسخة احتياطية محلية ويرسلها مع ملخص اليوم لخادم المزامنة، ويعيد مسار ملف النسخة.
+        /// بدون مفتاح ربط سحابي لا يُرسل شيء ويعيد null.
+        /// </summary>
+        private async Task<string> SendEodReportWithBackupAsync(SyncDashboardSummary summary, string currencySymbol)
+        {
+            string cloudKeyPath = Helpers.AppPaths.GetCloudKeyPath();
+            string cloudKey = File.Exists(cloudKeyPath) ? File.ReadAllText(cloudKeyPath).Trim() : "";
+            if (string.IsNullOrEmpty(cloudKey)) return null;
+
+            string backupFilePath = new BackupService().GenerateLocalBackup();
+
+            using var form = new MultipartFormDataContent();
+            form.Add(new StringContent(cloudKey), "cloud_key");
+            form.Add(new StringContent(Helpers.DeviceInfo.GetDeviceID()), "device_id");
+            form.Add(new StringContent(currencySymbol ?? ""), "currency");
+            form.Add(new StringContent(JsonSerializer.Serialize(summary)), "summary");
+            using var backupStream = File.OpenRead(backupFilePath);
+            form.Add(new StreamContent(backupStream), "backup", Path.GetFileName(backupFilePath));
+
+            using var client = new HttpClient();
+            var response = await client.PostAsync(Properties.Settings.Default.SyncServerUrl + "/api/upload-eod-report", form);
+            // فشل الإرسال يرمي استثناء فيبقى ملف النسخة
+            response.EnsureSuccessStatusCode();
+            return backupFilePath;
+        }
+
         private SyncDashboardSummary GetDashboardSummary(OperaPosDbContext context, string currencySymbol)
         {
             try

@@ -20,7 +20,7 @@ namespace Jaltatec.Views
     {
         private void LoadDailySummaries2()
         {
-            var range = GetDateRange();
+            (DateTime start, DateTime end) range = GetDateRange();
             using (var db = new OperaPosDbContext())
             {
                 // Fetch data from Database

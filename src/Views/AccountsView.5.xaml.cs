@@ -221,7 +221,7 @@ namespace Jaltatec.Views
             {
                 using var context = new OperaPosDbContext();
                 string currentMachineId = Helpers.DeviceInfo.GetDeviceID();
-                string apiUrl = "https://licensing.example/api/check-license";
+                string apiUrl = Properties.Settings.Default.LicensingServerUrl + "/api/check-license";
 
                 using var client = new HttpClient();
                 client.DefaultRequestHeaders.Add("ngrok-skip-browser-warning", "true");
@@ -296,7 +296,7 @@ namespace Jaltatec.Views
             {
 
                 string currentMachineId = Helpers.DeviceInfo.GetDeviceID();
-                string apiUrl = "https://licensing.example/api/check-license";
+                string apiUrl = Properties.Settings.Default.LicensingServerUrl + "/api/check-license";
 
                 using var client = new HttpClient();
 

@@ -70,7 +70,7 @@ namespace Jaltatec.Views
             LoadDailySummaries();
         }
 
-        private (DateTime StartDate, DateTime EndDate) GetDateRange()
+        private (DateTime Start, DateTime End) GetDateRange()
         {
             DateTime filterDate = dpFilterDate.SelectedDate ?? DateTime.Today;
             DateTime start = filterDate.Date;

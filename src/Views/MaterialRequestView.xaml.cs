@@ -194,7 +194,7 @@ namespace Jaltatec.Views
                 {
                     httpClient.DefaultRequestHeaders.Add("Cloud-Key", localCloudKey);
 
-                    string url = $"https://branch-cloud.example/api/request-materials";
+                    string url = Properties.Settings.Default.BranchCloudUrl + "/api/request-materials";
                     HttpResponseMessage response = await httpClient.PostAsync(url, content);
                     var responseContent = await response.Content.ReadAsStringAsync();
 

@@ -79,7 +79,7 @@ namespace Jaltatec.Views
                 using var httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Add("Cloud-Key", key);
 
-                string url = "https://pos-cloud.example/api/approved-requests";
+                string url = Properties.Settings.Default.PosCloudUrl + "/api/approved-requests";
                 var response = await httpClient.GetAsync(url);
 
                 if (response.IsSuccessStatusCode)
@@ -200,7 +200,7 @@ namespace Jaltatec.Views
                 httpClient.DefaultRequestHeaders.Add("Cloud-Key", cloudKey);
 
                 // The request id goes in the path, and the body is empty JSON.
-                string confirmUrl = $"https://pos-cloud.example/api/confirm-receipt/{selectedShipment.RequestId}";
+                string confirmUrl = $"{Properties.Settings.Default.PosCloudUrl}/api/confirm-receipt/{selectedShipment.RequestId}";
                 var content = new StringContent("", Encoding.UTF8, "application/json");
 
                 var response = await httpClient.PostAsync(confirmUrl, content);

@@ -223,11 +223,17 @@ namespace Jaltatec.Views
 
         private void BtnActivateCloud_Click(object sender, RoutedEventArgs e)
         {
-            string key = txtCloudLicenseKey.Text.Trim();
+            ActivateCloudKey(txtCloudLicenseKey.Text.Trim());
+        }
+
+        // Validates a cloud key and saves it to the settings; true only when activation succeeded.
+        // Also used by CloudActivationWindow.
+        internal static bool ActivateCloudKey(string key)
+        {
             if (string.IsNullOrWhiteSpace(key))
             {
                 MessageBox.Show("الرجاء إدخال مفتاح تفعيل السحابة.", "تنبيه");
-                return;
+                return false;
             }
 
             try
@@ -255,9 +261,12 @@ namespace Jaltatec.Views
                             setting.IsCloudBackupEnabled = true;
                             setting.CloudBackupExpiryDate = key.StartsWith("BR-") ? DateTime.Now.AddYears(1) : expiryDate;
                             context.SaveChanges();
+                            // المزامنة وحالة السحابة تقرأ المفتاح من ملفه كما يحفظه المعالج
+                            File.WriteAllText(AppPaths.GetCloudKeyPath(), key);
                             
                             string expiryStr = key.StartsWith("BR-") ? "صلاحية الفرع مرتبطة باشتراك المركز الرئيسي" : expiryDate.ToString("dd/MM/yyyy");
                             MessageBox.Show($"تم تفعيل النسخ الاحتياطي السحابي بنجاح!\nالصلاحية: {expiryStr}", "نجاح", MessageBoxButton.OK, MessageBoxImage.Information);
+                            return true;
                         }
                     }
                 }
@@ -270,6 +279,8 @@ namespace Jaltatec.Views
             {
                 MessageBox.Show("حدث خطأ: " + ex.Message, "خطأ");
             }
+
+            return false;
         }
 
         private void BtnRestoreCloud_Click(object sender, RoutedEventArgs e)
