@@ -8,13 +8,16 @@ namespace Jaltatec.Services
 {
     public class BackupService
     {
+        // مجلد النسخ على قرص SQL Server (تقرأ منه الاستعادة من السحابة أيضاً)
+        public const string BackupDirectory = @"C:\JaltaTec_Backups";
+
         // (1) النسخ الاحتياطي المحلي (ملف .bak)
         public string GenerateLocalBackup(string databaseName = "JaltaTec")
         {
             try
             {
                 // تحديد مسار التخزين (C:\JaltaTec_Backups)
-                string backupDir = @"C:\JaltaTec_Backups";
+                string backupDir = BackupDirectory;
                 if (!Directory.Exists(backupDir))
                 {
                     Directory.CreateDirectory(backupDir);

@@ -26,10 +26,8 @@ namespace Jaltatec.Views
             try
             {
                 txtStatus.Text = "جاري تنزيل النسخة الاحتياطية...";
-                // مجلد النسخ الاحتياطية نفسه الذي يقرأ منه SQL Server
-                string backupDir = @"C:\JaltaTec_Backups";
-                Directory.CreateDirectory(backupDir);
-                string backupPath = Path.Combine(backupDir, $"cloud_restore_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.bak");
+                Directory.CreateDirectory(Services.BackupService.BackupDirectory);
+                string backupPath = Path.Combine(Services.BackupService.BackupDirectory, $"cloud_restore_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.bak");
 
                 using (var client = new HttpClient())
                 {
