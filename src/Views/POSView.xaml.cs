@@ -385,10 +385,10 @@ namespace Jaltatec.Views
         }
 
         /// <summary>
-        /// Shows products that have stock, are composite or are services, filtered by category,
-        /// priced for the current tier in the base unit.
+        /// Shows products that have stock, are composite or are services, filtered by category
+        /// and by name when a search is given, priced for the current tier in the base unit.
         /// </summary>
-        private void LoadProducts(int categoryId)
+        private void LoadProducts(int categoryId, string searchText = null)
         {
             // 1. تحديد مستوى العميل الحالي
             string priceTier = "Retail"; // الافتراضي
@@ -417,6 +417,8 @@ namespace Jaltatec.Views
 
                 // تنفيذ الاستعلام وجلب البيانات إلى الذاكرة
                 var productsList = query.ToList();
+                // A name search filters in memory, since IsMatch cannot be translated to SQL.
+                if (searchText != null) productsList = productsList.Where(p => IsMatch(p.ProductName.ToLower(), searchText)).ToList();
 
                 // 4. 🔥 المعالجة الذكية للأسعار 🔥
                 var displayList = new List<POSProductDisplay>();
@@ -889,7 +891,8 @@ namespace Jaltatec.Views
                             db.InvoiceDetails.Add(detail);
 
                             var productInDb = db.Products.Find(item.ProductID);
-                            if (productInDb != null)
+                            // Only a completed sale changes stock; a held bill takes it when it is paid.
+                            if (productInDb != null && status == "Completed")
                             {
                                 // Stock is kept in the smallest unit. Example: 3 cartons with a
                                 // conversion of 12 deduct 36.
@@ -922,19 +925,9 @@ namespace Jaltatec.Views
                         }
 
                         // A held bill gets no payment rows, shift totals or journal entry. Only
-                        // the header, the details and the stock changes above are written for it.
+                        // the header and the details above are written for it.
                         if (status == "Completed")
                         {
-                            // تسجيل الدفعات
-                            if (cashAmount > 0) db.InvoicePayments.Add(new InvoicePayment { InvoiceId = invoice.InvoiceId, PaymentMethod = "Cash", Amount = cashAmount, PaymentDate = DateTime.Now, CurrencyCode = currencyCode, ExchangeRate = exchangeRate, ForeignAmount = foreignAmount });
-                            if (cardAmount > 0) db.InvoicePayments.Add(new InvoicePayment { InvoiceId = invoice.InvoiceId, PaymentMethod = "Card", Amount = cardAmount, PaymentDate = DateTime.Now });
-                            if (creditAmount > 0) db.InvoicePayments.Add(new InvoicePayment { InvoiceId = invoice.InvoiceId, PaymentMethod = "Credit", Amount = creditAmount, PaymentDate = DateTime.Now });
-
-                            // Shift totals take the amounts as passed in, ahead of the cash
-                            // adjustment further down.
-                            var ws = db.WorkShifts.Find(ShiftManager.CurrentShift.ShiftId);
-                            if (ws != null) { ws.TotalCashSales += cashAmount; ws.TotalCardSales += cardAmount; }
-
                             var entry = new JournalEntry { EntryDate = DateTime.Now, Description = $"مبيعات فاتورة #{invoice.InvoiceId}", ReferenceId = invoice.InvoiceId, ReferenceType = "Invoice_Sale" };
                             db.JournalEntries.Add(entry);
                             // Saved here so EntryId exists for the journal lines below.
@@ -956,6 +949,15 @@ namespace Jaltatec.Views
                                 cashAmount -= exchangeDiff;
                                 exchangeDiff = 0;
                             }
+
+                            // تسجيل الدفعات
+                            if (cashAmount > 0) db.InvoicePayments.Add(new InvoicePayment { InvoiceId = invoice.InvoiceId, PaymentMethod = "Cash", Amount = cashAmount, PaymentDate = DateTime.Now, CurrencyCode = currencyCode, ExchangeRate = exchangeRate, ForeignAmount = foreignAmount });
+                            if (cardAmount > 0) db.InvoicePayments.Add(new InvoicePayment { InvoiceId = invoice.InvoiceId, PaymentMethod = "Card", Amount = cardAmount, PaymentDate = DateTime.Now });
+                            if (creditAmount > 0) db.InvoicePayments.Add(new InvoicePayment { InvoiceId = invoice.InvoiceId, PaymentMethod = "Credit", Amount = creditAmount, PaymentDate = DateTime.Now });
+
+                            // Shift totals take the cash kept, after the change above is taken off.
+                            var ws = db.WorkShifts.Find(ShiftManager.CurrentShift.ShiftId);
+                            if (ws != null) { ws.TotalCashSales += cashAmount; ws.TotalCardSales += cardAmount; }
 
                             if (cashAmount > 0) db.JournalEntryLines.Add(new JournalEntryLine { EntryId = entry.EntryId, AccountId = accCash.AccountId, Debit = cashAmount, Credit = 0 });
                             if (cardAmount > 0) db.JournalEntryLines.Add(new JournalEntryLine { EntryId = entry.EntryId, AccountId = accBank.AccountId, Debit = cardAmount, Credit = 0 });
@@ -1440,16 +1442,8 @@ namespace Jaltatec.Views
                 return;
             }
 
-            using (var db = new OperaPosDbContext())
-            {
-                var query = db.Products
-                    .Where(p => (p.CurrentStock > 0 || p.IsComposite == true || p.IsService == true))
-                    .ToList() // جلب البيانات إلى الذاكرة لأن دالة NormalizeText لا تعمل في قواعد البيانات
-                    .Where(p => IsMatch(p.ProductName.ToLower(), searchText))
-                    .ToList();
-
-                ProductsGrid.ItemsSource = query;
-            }
+            // The matches are priced for the customer's tier, as the category view is.
+            LoadProducts(CAT_ALL, searchText);
         }
 
         // دالة لمطابقة النصوص بمرونة عالية (تتجاهل الهمزات والتاء المربوطة)

@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using Jaltatec.Models;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Jaltatec.Views
 {
@@ -15,6 +16,8 @@ namespace Jaltatec.Views
             decimal totalWithdrawals, decimal creditSales, decimal totalReturns, 
             List<SoldItemReportItem> soldItems, List<WithdrawalReportItem> withdrawals, string foreignCurrenciesText)
         {
+            using var db = new OperaPosDbContext();
+            txtShopName.Text = db.AppSettings.FirstOrDefault()?.CompanyName;
             txtDate.Text = "تاريخ الطباعة: " + System.DateTime.Now.ToString("yyyy-MM-dd hh:mm tt");
             txtCashier.Text = "الكاشير: " + cashierName;
             txtStartTime.Text = "بداية الوردية: " + shift.StartTime.ToString("yyyy-MM-dd hh:mm tt");
