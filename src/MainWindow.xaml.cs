@@ -44,6 +44,8 @@ namespace Jaltatec
         private void Nav_Click(object sender, RoutedEventArgs e)
         {
             if (e.OriginalSource is not Button button) return;
+            // A manual journal entry is a window, so it opens as a dialog over the current screen.
+            if (button.Tag as string == "JournalEntry") { new JournalEntryWindow { Owner = this }.ShowDialog(); return; }
 
             mainContent.Content = (button.Tag as string) switch
             {

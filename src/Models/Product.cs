@@ -14,7 +14,7 @@ namespace Jaltatec.Models
         public decimal? WholesalePrice { get; set; }
         public decimal? DistributorPrice { get; set; }
         public decimal? CurrentStock { get; set; }
-        public bool? IsService { get; set; }
+        public bool? IsService { get; set; } = false;
         public bool IsComposite { get; set; }
         public bool IsVariableWeight { get; set; }
         public bool IsFavorite { get; set; }

@@ -6,11 +6,22 @@ namespace Jaltatec.Views
     public class AdjustmentItem : INotifyPropertyChanged
     {
         private ComboBoxItem _reason;
+        private decimal _actualQty;
 
         public int ProductId { get; set; }
         public string ProductName { get; set; }
         public decimal SystemQty { get; set; }
-        public decimal ActualQty { get; set; }
+        // A re-scan or an edit in the grid refreshes the count and its difference cost.
+        public decimal ActualQty
+        {
+            get => _actualQty;
+            set
+            {
+                _actualQty = value;
+                OnPropertyChanged(nameof(ActualQty));
+                OnPropertyChanged(nameof(DifferenceCost));
+            }
+        }
 
         // الحقل الجديد لسعر التكلفة
         public decimal UnitCost { get; set; }

@@ -161,6 +161,8 @@ namespace Jaltatec.Views
                     }
 
                     context.SaveChanges();
+                    // The chosen currency applies at once, as after saving the settings screen.
+                    App.CurrencySymbol = setting.CurrencySymbol;
                 }
 
                 string msg = $"تم إعداد النظام وتفعيله بنجاح حتى تاريخ: {expiryDate:yyyy/MM/dd}\n";
