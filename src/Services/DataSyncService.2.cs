@@ -30,6 +30,7 @@ namespace Jaltatec.Services
                     aiReport.Profitability = context.InvoiceDetails
                         .AsNoTracking()
                         .Include(d => d.Product) // نحتاج المنتج لنعرف سعر الشراء
+                        .Where(d => d.Invoice.TransactionType == "Sale" && d.Invoice.Status == "Completed")
                         .GroupBy(d => d.ProductId)
                         .Select(g => new
                         {

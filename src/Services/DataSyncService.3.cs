@@ -118,9 +118,8 @@ namespace Jaltatec.Services
                                         }
                                         else
                                         {
-                                            // A newly added product gets only these fields; the
-                                            // wholesale, distributor and unit fields are set only
-                                            // when a product is matched by barcode.
+                                            // A new product takes the same fields as a matched
+                                            // one, and starts with no stock.
                                             var newProd = new Product
                                             {
                                                 ProductName = cloudProd.product_name,
@@ -132,7 +131,15 @@ namespace Jaltatec.Services
                                                 CurrentStock = 0, 
                                                 IsSynced = true,
                                                 IsVariableWeight = cloudProd.is_variable_weight == 1, 
-                                                CreatedAt = DateTime.Now
+                                                CreatedAt = DateTime.Now,
+                                                WholesalePrice = cloudProd.wholesale_price,
+                                                DistributorPrice = cloudProd.distributor_price,
+                                                BaseUnitName = cloudProd.base_unit_name ?? "قطعة",
+                                                HasLargeUnit = cloudProd.has_large_unit == 1,
+                                                LargeUnitName = cloudProd.large_unit_name,
+                                                LargeUnitBarcode = cloudProd.large_unit_barcode,
+                                                LargeUnitConversion = cloudProd.large_unit_conversion,
+                                                LargeUnitSalePrice = cloudProd.large_unit_sale_price
                                             };
 
                                             context.Products.Add(newProd);

@@ -209,13 +209,22 @@ namespace Jaltatec.Services
                 var response = await client.PostAsync(ApiUrl, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    // تحديث حالة الفواتير والورديات والمحاسبة
-                    foreach (var h in context.InvoiceHeaders.Where(h => h.IsSynced == false)) h.IsSynced = true;
-                    foreach (var s in context.WorkShifts.Where(s => s.IsSynced == false)) s.IsSynced = true;
-                    foreach (var a in context.Accounts.Where(a => a.IsSynced == false)) a.IsSynced = true;
-                    foreach (var j in context.JournalEntries.Where(j => j.IsSynced == false)) j.IsSynced = true;
-                    foreach (var c in context.Customers.Where(c => c.IsSynced == false)) c.IsSynced = true;
-                    foreach (var v in context.Vouchers.Where(v => v.IsSynced == false)) v.IsSynced = true;
+                    // تحديث حالة الفواتير والورديات والمحاسبة: فقط ما أُرسل فعلاً في هذا الطلب،
+                    // وما حُفظ أثناء الإرسال ينتظر المزامنة التالية
+                    var invoiceIds = invoicesToSync.Select(x => x.invoice_id).ToList();
+                    var shiftIds = shiftsToSync.Select(x => x.shift_id).ToList();
+                    var accountIds = accountsToSync.Select(x => x.account_id).ToList();
+                    var entryIds = journalEntriesToSync.Select(x => x.entry_id).ToList();
+                    var customerIds = customersToSync.Select(x => x.customer_id).ToList();
+                    var voucherIds = vouchersToSync.Select(x => x.voucher_id).ToList();
+                    var productIds = productsToSync.Select(x => x.product_id).ToList();
+                    foreach (var h in context.InvoiceHeaders.Where(h => invoiceIds.Contains(h.InvoiceId))) h.IsSynced = true;
+                    foreach (var s in context.WorkShifts.Where(s => shiftIds.Contains(s.ShiftId))) s.IsSynced = true;
+                    foreach (var a in context.Accounts.Where(a => accountIds.Contains(a.AccountId))) a.IsSynced = true;
+                    foreach (var j in context.JournalEntries.Where(j => entryIds.Contains(j.EntryId))) j.IsSynced = true;
+                    foreach (var c in context.Customers.Where(c => customerIds.Contains(c.CustomerId))) c.IsSynced = true;
+                    foreach (var v in context.Vouchers.Where(v => voucherIds.Contains(v.VoucherId))) v.IsSynced = true;
+                    foreach (var p in context.Products.Where(p => productIds.Contains(p.ProductId))) p.IsSynced = true;
 
                     // فك رموز الرد لتحديث الباقة والصلاحيات (الكتالوج المركزي)
                     string responseString = await response.Content.ReadAsStringAsync();

@@ -26,7 +26,7 @@ namespace Jaltatec.Services
                     if (match.Success) return; // إيقاف المزامنة التلقائية للشركات
                 }
 
-                var context = new OperaPosDbContext();
+                using var context = new OperaPosDbContext();
 
                 string currencySymbol = context.AppSettings.AsNoTracking().FirstOrDefault()?.CurrencySymbol ?? "ر.ي";
 

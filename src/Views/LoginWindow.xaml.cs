@@ -23,13 +23,13 @@ namespace Jaltatec.Views
 
             using (var db = new Models.OperaPosDbContext())
             {
-                // التأكد من وجود مستخدم أدمن افتراضي إذا لم يوجد أحد (للتجربة)
+                // إذا لم يوجد أي مستخدم يُنشأ حساب المدير بالبيانات المدخلة
                 if (!db.Users.Any())
                 {
                     var admin = new Models.User
                     {
-                        Username = "admin",
-                        PasswordHash = "admin",
+                        Username = username,
+                        PasswordHash = Helpers.SecurityManager.HashPassword(password),
                         Role = "Manager",
                         FullName = "المدير العام",
                         IsActive = true
@@ -37,14 +37,22 @@ namespace Jaltatec.Views
                     db.Users.Add(admin);
                     db.SaveChanges();
 
-                    MessageBox.Show("تم إنشاء حساب مدير افتراضي:\nUser: admin\nPass: admin", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("تم إنشاء حساب المدير باسم المستخدم وكلمة المرور المدخلة.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
 
                 // البحث عن المستخدم
-                var user = db.Users.FirstOrDefault(u => u.Username == username && u.PasswordHash == password && u.IsActive == true);
+                var user = db.Users.Where(u => u.Username == username && u.IsActive == true).AsEnumerable()
+                    .FirstOrDefault(u => Helpers.SecurityManager.VerifyPassword(password, u.PasswordHash));
 
                 if (user != null)
                 {
+                    // كلمة مرور قديمة محفوظة كنص صريح تُحفظ الآن بصيغة التجزئة
+                    if (!Helpers.SecurityManager.IsPasswordHash(user.PasswordHash))
+                    {
+                        user.PasswordHash = Helpers.SecurityManager.HashPassword(password);
+                        db.SaveChanges();
+                    }
+
                     // حفظ الكاشير الحالي في المتغير العام
                     App.CurrentUser = user;
 

@@ -144,7 +144,7 @@ namespace Jaltatec.Views
                     {
                         FullName = "المدير العام",
                         Username = txtUsername.Text.Trim(),
-                        PasswordHash = txtPassword.Password,
+                        PasswordHash = SecurityManager.HashPassword(txtPassword.Password),
                         Role = "Manager",
                         IsActive = true,
                         CreatedAt = DateTime.Now
