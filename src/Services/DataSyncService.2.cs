@@ -73,15 +73,15 @@ namespace Jaltatec.Services
                     if (daysExisted <= 30) continue; // Skip if newly added
 
                     var recentSalesQty = p.InvoiceDetails
-                        .Where(d => d.Invoice != null && d.Invoice.Status == "Completed" && d.Invoice.InvoiceDate >= startDate)
+                        .Where(d => d.Invoice != null && d.Invoice.Status == "Completed" && (d.Invoice.TransactionType == "Sale" || d.Invoice.TransactionType == "Return") && d.Invoice.InvoiceDate >= startDate)
                         .Sum(d => d.Quantity);
 
-                    // Fewer than 3 units on completed invoices inside the window marks the product
-                    // as dead. Lines from other statuses are ignored.
+                    // Fewer than 3 units on completed sales (net of returns) inside the window marks
+                    // the product as dead. Purchases, quotations and other statuses are ignored.
                     if (recentSalesQty < 3)
                     {
                         var lastSaleDate = p.InvoiceDetails
-                            .Where(d => d.Invoice != null && d.Invoice.Status == "Completed")
+                            .Where(d => d.Invoice != null && d.Invoice.Status == "Completed" && d.Invoice.TransactionType == "Sale")
                             .OrderByDescending(d => d.Invoice.InvoiceDate)
                             .Select(d => d.Invoice.InvoiceDate)
                             .FirstOrDefault();
@@ -302,7 +302,7 @@ namespace Jaltatec.Services
                 foreach (var p in normalProducts)
                 {
                     var salesRaw = p.InvoiceDetails
-                        .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed")
+                        .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed" && (d.Invoice.TransactionType == "Sale" || d.Invoice.TransactionType == "Return"))
                         .Select(d => new { d.Quantity, d.Invoice.InvoiceDate })
                         .ToList();
 
@@ -379,7 +379,7 @@ namespace Jaltatec.Services
                     if (!components.Any()) continue;
 
                     var salesRaw = cp.InvoiceDetails
-                        .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed")
+                        .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed" && (d.Invoice.TransactionType == "Sale" || d.Invoice.TransactionType == "Return"))
                         .Select(d => new { d.Quantity, d.Invoice.InvoiceDate })
                         .ToList();
 
@@ -394,9 +394,9 @@ namespace Jaltatec.Services
                     }
 
                     decimal avgDaily = totalSold30 / (decimal)daySpan;
-                    // Slow composites are left out completely. Unlike simple products, they are
-                    // never reported as stagnant.
-                    if (avgDaily < 0.1m) continue;
+                    // Slow composites are left out while every component is in stock. Unlike
+                    // simple products, they are never reported as stagnant.
+                    if (avgDaily < 0.1m && components.All(c => (c.ChildProduct?.CurrentStock ?? 0) > 0)) continue;
 
                     // The large starting value is replaced by the first component that is in
                     // stock.
@@ -422,8 +422,9 @@ namespace Jaltatec.Services
 
                         // Stock divided by the quantity each unit needs gives how many units can
                         // still be built, and dividing by the daily rate turns that into days.
-                        // Example: 10 in stock, 2 per unit, 1.25 per day gives 4 days.
-                        decimal childDays = (childStock / qtyNeeded) / avgDaily;
+                        // Example: 10 in stock, 2 per unit, 1.25 per day gives 4 days; no sales
+                        // give no limit.
+                        decimal childDays = avgDaily > 0 ? (childStock / qtyNeeded) / avgDaily : 999999;
                         if (childDays < minDays)
                         {
                             minDays = childDays;
