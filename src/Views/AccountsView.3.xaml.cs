@@ -47,12 +47,12 @@ public partial class AccountsView : UserControl
         foreach (var d in dates)
         {
             var daySalesInvoices = invoices.Where(i => i.InvoiceDate.Value.Date == d).ToList();
-            decimal dTotal = daySalesInvoices.Sum(i => i.TotalAmount);
+            decimal dTotal = daySalesInvoices.Where(i => i.TotalAmount > 0).Sum(i => i.TotalAmount);
 
             var returns = invoices.Where(i => i.InvoiceDate.Value.Date == d && i.TotalAmount < 0).ToList();
             decimal dRet = returns.Sum(i => Math.Abs(i.TotalAmount));
 
-            // Example: invoices of 300, 200 and -50 give dTotal 450, dRet 50 and dNet 400.
+            // Example: invoices of 300, 200 and -50 give dTotal 500, dRet 50 and dNet 450.
             decimal dNet = dTotal - dRet;
             decimal profit = 0;
 
