@@ -15,7 +15,7 @@ public partial class AccountsView : UserControl
         using var context = new OperaPosDbContext();
 
         var invoices = context.InvoiceHeaders.Include(i => i.InvoiceDetails).ThenInclude(d => d.Product)
-            .Where(i => i.Status == "Completed" && i.InvoiceDate >= range.Item1 && i.InvoiceDate <= range.Item2).ToList();
+            .Where(i => i.Status == "Completed" && (i.TransactionType == "Sale" || i.TransactionType == "Return") && i.InvoiceDate >= range.Item1 && i.InvoiceDate <= range.Item2).ToList();
         
         var cashAccount = context.Accounts.FirstOrDefault(a => a.AccountCode == "1110");
         var cogsAccount = context.Accounts.FirstOrDefault(a => a.AccountCode == "5100");
@@ -39,8 +39,8 @@ public partial class AccountsView : UserControl
 
         var vouchers = context.Vouchers.Where(v => v.VoucherType == "Receipt" && v.VoucherDate >= range.Item1 && v.VoucherDate <= range.Item2).ToList();
 
-        // Only days with a completed invoice, a withdrawal or a receipt voucher get a row, newest
-        // first. A day with only a closed shift or only foreign payments is left out.
+        // Only days with a completed sale or return, a withdrawal or a receipt voucher get a row,
+        // newest first. A day with only a closed shift or only foreign payments is left out.
         var dates = invoices.Select(i => i.InvoiceDate.Value.Date).Union(expenses.Select(w => w.EntryDate.Value.Date)).Union(vouchers.Select(v => v.VoucherDate.Date)).Distinct().OrderByDescending(d => d).ToList();
         var summaries = new List<DailySummaryModel>();
 
