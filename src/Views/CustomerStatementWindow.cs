@@ -42,12 +42,13 @@ public partial class CustomerStatementWindow : Window
         {
             using (var context = new OperaPosDbContext())
             {
-                // If the customer is not found, the window closes without loading any lines.
+                // If the customer is not found, no lines are loaded and the window closes once
+                // shown; a window closed in its constructor makes the caller's ShowDialog throw.
                 var customer = context.Customers.Find(_customerId);
                 if (customer == null)
                 {
                     MessageBox.Show("العميل غير موجود.", "خطأ");
-                    this.Close();
+                    Loaded += (s, e) => this.Close();
                     return;
                 }
 
