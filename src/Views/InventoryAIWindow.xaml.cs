@@ -95,8 +95,9 @@ namespace Jaltatec.Views
                         decimal avgDailySales = totalSoldQuantity / (decimal)activeDays;
 
                         // Below 0.1 per day, fewer than 3 sales in 30 days: slow-moving unless
-                        // created within the last 30 days. 999 stands for "no run-out expected".
-                        if (avgDailySales < 0.1m)
+                        // created within the last 30 days, if every ingredient is in stock; else
+                        // the recipe loop below marks it out. 999 stands for "no run-out expected".
+                        if (avgDailySales < 0.1m && recipe.All(c => (c.ChildProduct?.CurrentStock ?? 0) > 0))
                         {
                             bool isNewComposite = (today - compProd.CreatedAt).TotalDays <= 30;
                             predictions.Add(new Jaltatec.Models.InventoryPredictionModel
@@ -133,9 +134,9 @@ namespace Jaltatec.Views
                             }
 
                             // Days this component lasts at the current sales rate; e.g. 50 in
-                            // stock, 2 per unit, 5 sold per day gives 5 days. The smallest across
-                            // the recipe sets the outlook.
-                            decimal daysFromThisComp = (raw / need) / avgDailySales;
+                            // stock, 2 per unit, 5 sold per day gives 5 days, and no sales give
+                            // no limit. The smallest across the recipe sets the outlook.
+                            decimal daysFromThisComp = avgDailySales > 0 ? (raw / need) / avgDailySales : 999999;
 
                             if (daysFromThisComp < minPossibleDays)
                             {
