@@ -82,10 +82,10 @@ namespace Jaltatec.Views
                             continue;
                         }
 
-                        // Only completed invoices on or after the window start count, the same
-                        // filter the simple path uses.
+                        // Only completed sales and returns on or after the window start count,
+                        // the same filter the simple path uses.
                         var mySales = compProd.InvoiceDetails
-                            .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed")
+                            .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed" && (d.Invoice.TransactionType == "Sale" || d.Invoice.TransactionType == "Return"))
                             .Select(d => new { Quantity = d.Quantity, InvoiceDate = d.Invoice?.InvoiceDate })
                             .ToList();
 
@@ -212,7 +212,7 @@ namespace Jaltatec.Views
         private Jaltatec.Models.InventoryPredictionModel AnalyzeSingleProduct(Product p, decimal currentStock, DateTime startDate, int periodDays, DateTime today)
         {
             var mySales = p.InvoiceDetails
-                .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed")
+                .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed" && (d.Invoice.TransactionType == "Sale" || d.Invoice.TransactionType == "Return"))
                 .Select(d => new { Quantity = d.Quantity, InvoiceDate = d.Invoice?.InvoiceDate })
                 .ToList();
 
