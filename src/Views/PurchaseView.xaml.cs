@@ -149,6 +149,8 @@ namespace Jaltatec.Views
         private void BtnSavePurchase_Click(object sender, RoutedEventArgs e)
         {
             if (_purchaseItems.Count == 0) { MessageBox.Show("الفاتورة فارغة!", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            // A cell edit committed by this click has not been totalled yet (see CellEditEnding).
+            CalculateTotal();
             
             // Tag is "Cash" or "Credit", the strings tested below and written into notes and
             // payments.
