@@ -183,8 +183,10 @@ namespace Jaltatec.Views
                                 IsSynced = true,
                                 CreatedAt = DateTime.Now
                             };
-                            // New products are marked as already synced.
+                            // New products are marked as already synced. Kept in the dictionary so
+                            // a second line with the same barcode adds to it.
                             localDb.Products.Add(newProduct);
+                            productsByBarcode[item.Barcode] = newProduct;
                         }
                     }
 
