@@ -46,6 +46,11 @@ namespace Jaltatec.Views
     {
         // قائمة الطلبات المعتمدة التي ستظهر على الشاشة
         private ObservableCollection<ApprovedRequestDto> _pendingShipments = new();
+        /// <summary>
+        /// Requests whose stock this run has committed. Confirming one again after a failed server
+        /// confirmation only retries the confirmation, so its stock is not added twice.
+        /// </summary>
+        private static readonly HashSet<int> _receivedRequestIds = new();
 
         public ReceiveMaterialsView()
         {
@@ -157,43 +162,47 @@ namespace Jaltatec.Views
             try
             {
                 // [الخطوة 1]: الإدخال في قاعدة البيانات المحلية (المخزون)
-                using (var localDb = new OperaPosDbContext())
+                if (!_receivedRequestIds.Contains(selectedShipment.RequestId))
                 {
-                    using var transaction = localDb.Database.BeginTransaction();
-
-                    // Loads every product keyed by barcode. Duplicate barcodes make ToDictionary
-                    // throw before any stock changes.
-                    var productsByBarcode = localDb.Products.ToList().ToDictionary(p => p.Barcode, p => p);
-
-                    foreach (var item in selectedShipment.Items)
+                    using (var localDb = new OperaPosDbContext())
                     {
-                        if (productsByBarcode.TryGetValue(item.Barcode, out var localProduct))
-                        {
-                            // إذا المنتج موجود، نزود الرصيد
-                            localProduct.CurrentStock = localProduct.CurrentStock.GetValueOrDefault() + item.ApprovedQuantity;
-                        }
-                        else
-                        {
-                            // إذا المنتج غير موجود، ننشئه من الصفر
-                            var newProduct = new Product
-                            {
-                                Barcode = item.Barcode,
-                                ProductName = item.ProductName,
-                                CurrentStock = item.ApprovedQuantity,
-                                IsSynced = true,
-                                CreatedAt = DateTime.Now
-                            };
-                            // New products are marked as already synced. Kept in the dictionary so
-                            // a second line with the same barcode adds to it.
-                            localDb.Products.Add(newProduct);
-                            productsByBarcode[item.Barcode] = newProduct;
-                        }
-                    }
+                        using var transaction = localDb.Database.BeginTransaction();
 
-                    // Stock is committed locally before the server is told. A failed confirmation
-                    // does not undo it; the warning below reports that case.
-                    localDb.SaveChanges();
-                    transaction.Commit();
+                        // Loads every product keyed by barcode. Duplicate barcodes make
+                        // ToDictionary throw before any stock changes.
+                        var productsByBarcode = localDb.Products.ToList().ToDictionary(p => p.Barcode, p => p);
+
+                        foreach (var item in selectedShipment.Items)
+                        {
+                            if (productsByBarcode.TryGetValue(item.Barcode, out var localProduct))
+                            {
+                                // إذا المنتج موجود، نزود الرصيد
+                                localProduct.CurrentStock = localProduct.CurrentStock.GetValueOrDefault() + item.ApprovedQuantity;
+                            }
+                            else
+                            {
+                                // إذا المنتج غير موجود، ننشئه من الصفر
+                                var newProduct = new Product
+                                {
+                                    Barcode = item.Barcode,
+                                    ProductName = item.ProductName,
+                                    CurrentStock = item.ApprovedQuantity,
+                                    IsSynced = true,
+                                    CreatedAt = DateTime.Now
+                                };
+                                // New products are marked as already synced. Kept in the
+                                // dictionary so a second line with the same barcode adds to it.
+                                localDb.Products.Add(newProduct);
+                                productsByBarcode[item.Barcode] = newProduct;
+                            }
+                        }
+
+                        // Stock is committed locally before the server is told. A failed
+                        // confirmation does not undo it; the warning below reports that case.
+                        localDb.SaveChanges();
+                        transaction.Commit();
+                    }
+                    _receivedRequestIds.Add(selectedShipment.RequestId);
                 }
 
                 // [الخطوة 2]: إرسال إشعار للسيرفر بأن الاستلام تم
