@@ -233,6 +233,8 @@ namespace Jaltatec.Views
             }
             finally
             {
+                // Enabled again while a shipment is still selected, so a failed step can be retried.
+                btnConfirmReceipt.IsEnabled = dgRequests.SelectedItem is ApprovedRequestDto;
                 btnConfirmReceipt.Content = "تأكيد استلام الشحنة وإدخالها للمخزون ✅";
             }
         }
