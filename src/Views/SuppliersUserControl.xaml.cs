@@ -86,6 +86,8 @@ namespace Jaltatec.Views
                 if (balance > 0)
                 {
                     var capitalAcc = db.Accounts.FirstOrDefault(a => a.AccountCode == "3100");
+                    // As for 2110 above: a one-sided entry is never committed.
+                    if (capitalAcc == null) throw new Exception("حساب 3100 (رأس المال) غير موجود في شجرة الحسابات.");
                     var entry = new JournalEntry
                     {
                         EntryDate = DateTime.Now,
