@@ -16,6 +16,8 @@ namespace Jaltatec.Views
         /// </summary>
         private ObservableCollection<AdjustmentItem> _adjustmentItems = new ObservableCollection<AdjustmentItem>();
         private Product? _currentScannedProduct;
+        /// <summary>The barcode text _currentScannedProduct was looked up with.</summary>
+        private string _scannedBarcode;
         /// <summary>
         /// Read once in the constructor. When false, the unit panel stays hidden and every quantity
         /// is taken in base units.
@@ -50,6 +52,7 @@ namespace Jaltatec.Views
         private void ProcessBarcode(string barcode)
         {
             using var db = new OperaPosDbContext();
+            _scannedBarcode = barcode;
             // A large-unit barcode only matches products flagged HasLargeUnit.
             _currentScannedProduct = db.Products.FirstOrDefault(p => p.Barcode == barcode || (p.HasLargeUnit == true && p.LargeUnitBarcode == barcode));
 
@@ -110,12 +113,12 @@ namespace Jaltatec.Views
         }
 
         /// <summary>
-        /// Resolves the product if a barcode was typed without pressing Enter, converts the
-        /// quantity to base units, then adds or updates the row.
+        /// Resolves the product if a barcode was typed without pressing Enter, also over an earlier
+        /// scan, converts the quantity to base units, then adds or updates the row.
         /// </summary>
         private void BtnAddAdjustment_Click(object sender, RoutedEventArgs e)
         {
-            if (_currentScannedProduct == null)
+            if (_currentScannedProduct == null || txtScanBarcode.Text != _scannedBarcode)
             {
                 if (string.IsNullOrWhiteSpace(txtScanBarcode.Text))
                 {
