@@ -516,7 +516,7 @@ namespace Jaltatec.Views
 
                     // تحديث بيانات الصنف
                     product.ProductName = txtName.Text;
-                    product.Barcode = txtBarcode.Text;
+                    product.Barcode = newBarcode;
                     product.IsService = chkIsService.IsChecked ?? false;
                     product.IsComposite = chkIsComposite.IsChecked ?? false;
                     product.IsFavorite = chkIsFavorite.IsChecked ?? false;
