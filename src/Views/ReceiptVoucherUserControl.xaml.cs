@@ -148,6 +148,7 @@ namespace Jaltatec.Views
                 // generated ids, but everything rolls back together on failure.
                 using (var transaction = context.Database.BeginTransaction())
                 {
+                    bool committed = false;
                     try
                     {
                         var customerAccount = context.Accounts.FirstOrDefault(a => a.AccountCode == "1130"); // Debt
@@ -255,6 +256,7 @@ namespace Jaltatec.Views
                         // and the shift total. Debit equals credit, so the entry balances.
                         context.SaveChanges();
                         transaction.Commit();
+                        committed = true;
 
                         // Sync starts only after the commit and is not awaited. A sync failure
                         // never affects the saved voucher.
@@ -280,9 +282,9 @@ namespace Jaltatec.Views
                     catch (Exception ex)
                     {
                         // Rolls back the voucher, the entry and any auto-created cheque account
-                        // together.
-                        transaction.Rollback();
-                        MessageBox.Show("حدث خطأ: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+                        // together. After the commit only the reload failed; the voucher stays.
+                        if (!committed) transaction.Rollback();
+                        MessageBox.Show((committed ? "تم حفظ السند، لكن " : "") + "حدث خطأ: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
             }
