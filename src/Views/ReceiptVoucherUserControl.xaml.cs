@@ -306,7 +306,7 @@ namespace Jaltatec.Views
                 {
                     try
                     {
-                        LocalPrintServer printServer = new LocalPrintServer();
+                        using LocalPrintServer printServer = new LocalPrintServer();
                         // If the saved printer is missing or the lookup throws, printerFound stays
                         // false and the user is asked to pick a printer.
                         printDialog.PrintQueue = printServer.GetPrintQueue(savedPrinter);
