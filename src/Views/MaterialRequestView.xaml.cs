@@ -26,6 +26,8 @@ namespace Jaltatec.Views
         /// barcode text up again; it is reset to null after every add.
         /// </summary>
         private Product? _currentProduct = null;
+        /// <summary>The barcode text _currentProduct was looked up with.</summary>
+        private string _currentBarcode;
 
         public MaterialRequestView()
         {
@@ -36,6 +38,7 @@ namespace Jaltatec.Views
 
         private void ProcessBarcode(string barcode)
         {
+            _currentBarcode = barcode;
             using (var context = new OperaPosDbContext())
             {
                 // Products with IsService true are excluded, and a null IsService counts as a
@@ -79,9 +82,9 @@ namespace Jaltatec.Views
 
         private void BtnAddItem_Click(object sender, RoutedEventArgs e)
         {
-            // If Enter was never pressed in the barcode box, the typed barcode is looked up here,
-            // so Add also works from typed text alone.
-            if (_currentProduct == null)
+            // If Enter was never pressed for the barcode now in the box, the typed barcode is
+            // looked up here, so Add also works from typed text alone.
+            if (_currentProduct == null || txtScanBarcode.Text != _currentBarcode)
             {
                 if (!string.IsNullOrWhiteSpace(txtScanBarcode.Text))
                     ProcessBarcode(txtScanBarcode.Text);
