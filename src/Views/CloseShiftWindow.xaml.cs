@@ -74,8 +74,9 @@ namespace Jaltatec.Views
                 lblExpectedCash.Text = $"{App.CurrencySymbol} {_expectedCash:N2}";
 
                 // حساب العملات الأجنبية وعرضها
+                // Only this cashier's payments since the shift opened, as in the report's other totals.
                 var foreignPayments = db.InvoicePayments
-                    .Where(p => p.PaymentDate >= _currentShift.StartTime && p.CurrencyCode != null && p.CurrencyCode != "LOCAL")
+                    .Where(p => p.Invoice.UserId == _currentShift.UserId && p.PaymentDate >= _currentShift.StartTime && p.CurrencyCode != null && p.CurrencyCode != "LOCAL")
                     .GroupBy(p => p.CurrencyCode)
                     .Select(g => new { Currency = g.Key, TotalForeign = g.Sum(x => x.ForeignAmount), TotalLocalEquiv = g.Sum(x => x.Amount) })
                     .ToList();
