@@ -213,8 +213,9 @@ namespace Jaltatec.Views
 
             CalculateForeignRequired();
 
-            // Update foreign amount if in foreign currency
-            if (cmbCurrency.SelectedItem is CurrencyModel curr && curr.Code != "LOCAL" && !_isCalculating)
+            // Update foreign amount if in foreign currency. The discount handlers that call this
+            // have already set the flag, which keeps this change from rewriting the cash box.
+            if (cmbCurrency.SelectedItem is CurrencyModel curr && curr.Code != "LOCAL")
             {
                 _isCalculating = true;
                 if (decimal.TryParse(txtForeignRequired.Text, out decimal reqCurrency))
