@@ -96,8 +96,8 @@ namespace Jaltatec.Views
             {
                 _isCalculating = true;
                 // The flag stops this rate change from firing ForeignCurrencyInput_TextChanged,
-                // which would overwrite the cash box.
-                txtExchangeRate.Text = selectedCurrency.DefaultRate.ToString("0.00");
+                // which would overwrite the cash box. The rate keeps its four stored decimals.
+                txtExchangeRate.Text = selectedCurrency.DefaultRate.ToString("0.00##");
 
                 // Reset Visibility/Editing state
                 if (selectedCurrency.Code == "LOCAL")
