@@ -1002,10 +1002,17 @@ namespace Jaltatec.Views
                             }
                             else if (exchangeDiff < 0)
                             {
-                                // A negative difference is debited as an exchange loss only when
-                                // this account exists. If it does not exist, no line is written
-                                // for the difference.
+                                // A negative difference is debited as an exchange loss, so the
+                                // entry still balances. Like the gain account, the loss account
+                                // is created on first use.
                                 var accExchangeLoss = db.Accounts.FirstOrDefault(a => a.AccountCode == "5510");
+                                if (accExchangeLoss == null)
+                                {
+                                    var parent = db.Accounts.FirstOrDefault(a => a.AccountCode == "5500");
+                                    accExchangeLoss = new Account { AccountCode = "5510", AccountName = "خسائر فروقات عملة", AccountType = "Expense", Level = 3, ParentAccountId = parent?.AccountId, Balance = 0 };
+                                    db.Accounts.Add(accExchangeLoss);
+                                    db.SaveChanges();
+                                }
                                 if (accExchangeLoss != null)
                                 {
                                     db.JournalEntryLines.Add(new JournalEntryLine
