@@ -1341,7 +1341,17 @@ namespace Jaltatec.Views
                             });
 
                             var product = db.Products.Find(item.ProductId);
-                            if (product != null)
+                            if (product != null && product.IsComposite)
+                            {
+                                // The sale took a composite's stock from its components, so they
+                                // get it back, each by its need per unit.
+                                foreach (var comp in db.ProductComponent.Where(pc => pc.ParentProductId == product.ProductId).ToList())
+                                {
+                                    var rawMat = db.Products.Find(comp.ChildProductId);
+                                    if (rawMat != null) rawMat.CurrentStock = rawMat.CurrentStock + comp.QuantityNeeded * item.ReturnQuantity;
+                                }
+                            }
+                            else if (product != null)
                             {
                                 // The returned quantity is added back as given, with no unit
                                 // conversion.
