@@ -1666,6 +1666,9 @@ namespace Jaltatec.Views
                         cmbCustomers.SelectedValue = quotation.CustomerId.Value;
                     }
 
+                    // The tier the quotation was priced at, from its customer.
+                    string tier = db.Customers.Find(quotation.CustomerId ?? 0)?.PriceTier ?? "Retail";
+
                     // إعادة بناء العناصر في سلة المبيعات
                     foreach (var item in quotation.InvoiceDetails)
                     {
@@ -1674,10 +1677,11 @@ namespace Jaltatec.Views
                         decimal factor = 1;
                         string unitName = "قطعة";
 
-                        // A line counts as large unit only when its saved price equals the
-                        // product's current LargeUnitSalePrice. Otherwise it loads as base unit
-                        // with a factor of 1.
-                        if (item.Product.HasLargeUnit && item.UnitTestPrice == item.Product.LargeUnitSalePrice)
+                        // The unit is not saved, so a line counts as large unit when its saved
+                        // price equals the product's current LargeUnitSalePrice or its carton
+                        // price for the quotation's tier. Otherwise it loads as base unit with a
+                        // factor of 1.
+                        if (item.Product.HasLargeUnit && (item.UnitTestPrice == item.Product.LargeUnitSalePrice || item.UnitTestPrice == DeterminePrice(item.Product, true, tier)))
                         {
                             isLargeUnit = true;
                             factor = item.Product.LargeUnitConversion ?? 1;
