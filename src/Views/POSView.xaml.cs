@@ -1197,12 +1197,21 @@ namespace Jaltatec.Views
                 {
                     // The current cart is replaced, not merged.
                     _cartItems.Clear();
+                    // The tier the held bill was priced at, from its customer.
+                    string tier;
+                    using (var db = new OperaPosDbContext()) tier = db.Customers.Find(invoice.CustomerId ?? 0)?.PriceTier ?? "Retail";
                     foreach (var item in invoice.InvoiceDetails)
                     {
+                        // The unit is not saved, so a carton line is told by its price, as a
+                        // quotation's is, and gets back its conversion for stock.
+                        bool isLargeUnit = item.Product.HasLargeUnit && (item.UnitTestPrice == item.Product.LargeUnitSalePrice || item.UnitTestPrice == DeterminePrice(item.Product, true, tier));
                         _cartItems.Add(new CartItem
                         {
                             ProductID = item.ProductId,
                             ProductName = item.Product.ProductName,
+                            IsLargeUnit = isLargeUnit,
+                            ConversionFactor = isLargeUnit ? (item.Product.LargeUnitConversion ?? 1) : 1,
+                            UnitName = isLargeUnit ? (item.Product.LargeUnitName ?? "كرتونة") : (item.Product.BaseUnitName ?? "قطعة"),
                             Price = item.UnitTestPrice,
                             Quantity = (decimal)item.Quantity,
                             CostPrice = item.Product.PurchasePrice
