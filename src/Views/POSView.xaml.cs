@@ -1197,6 +1197,9 @@ namespace Jaltatec.Views
                 {
                     // The current cart is replaced, not merged.
                     _cartItems.Clear();
+                    // The bill's customer is selected again while the cart is empty, as for a
+                    // quotation, so the held prices below are kept.
+                    if (invoice.CustomerId.HasValue) cmbCustomers.SelectedValue = invoice.CustomerId.Value;
                     // The tier the held bill was priced at, from its customer.
                     string tier;
                     using (var db = new OperaPosDbContext()) tier = db.Customers.Find(invoice.CustomerId ?? 0)?.PriceTier ?? "Retail";
