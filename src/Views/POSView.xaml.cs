@@ -724,8 +724,9 @@ namespace Jaltatec.Views
         {
             // Tag is bound to the int ProductID, so it unboxes directly.
             int id = (int)((Button)sender).Tag;
-            // Finds the first line for the product, whichever unit it is in.
-            var item = _cartItems.FirstOrDefault(i => i.ProductID == id);
+            // The clicked line is the button's data item, so a product's piece and carton lines
+            // are told apart.
+            var item = ((Button)sender).DataContext as CartItem;
             if (item != null)
             {
                 using (var db = new OperaPosDbContext())
@@ -739,8 +740,8 @@ namespace Jaltatec.Views
 
         private void BtnDecrease_Click(object sender, RoutedEventArgs e)
         {
-            int id = (int)((Button)sender).Tag;
-            var item = _cartItems.FirstOrDefault(i => i.ProductID == id);
+            // The clicked line, not the product's first line.
+            var item = ((Button)sender).DataContext as CartItem;
             if (item != null)
             {
                 // A line at 1 or below, including a weighed 0.75, is removed outright rather than
