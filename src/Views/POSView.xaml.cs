@@ -187,8 +187,8 @@ namespace Jaltatec.Views
                 // failed parse leaves the previous weight in place.
                 if (decimal.TryParse(cleanNumber, out decimal weight))
                 {
-                    // The weight is held until the next product click uses it, and is never tied
-                    // to one product.
+                    // The weight is held until a click on a product sold by weight uses it, and
+                    // is never tied to one product.
                     _lastReadWeight = weight; // تخزين الوزن في المتغير دون استهلاك البافر
                 }
             }
@@ -470,11 +470,11 @@ namespace Jaltatec.Views
                     if (product != null)
                     {
                         // 1. هل الميزان متصل وتم قراءة وزن؟ (أولوية قصوى للأصناف الموزونة)
-                        if (_lastReadWeight > 0)
+                        if (_lastReadWeight > 0 && (product.IsComposite || product.IsVariableWeight))
                         {
-                            // Any positive scale weight goes to whichever product is clicked next,
-                            // weighed or not. It is then cleared so the same reading is not used
-                            // twice.
+                            // A positive scale weight goes to the next product sold by weight, the
+                            // kind that would otherwise ask for a manual weight below. It is then
+                            // cleared so the same reading is not used twice.
                             AddToCart(product, _lastReadWeight);
                             _lastReadWeight = 0; // مسح الوزن بعد الإضافة
                             return;
