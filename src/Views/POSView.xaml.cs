@@ -23,6 +23,8 @@ namespace Jaltatec.Views
         private const int CAT_FAVORITES = -1;
         private SerialPort? _scalePort;
         private decimal _lastReadWeight = 0;
+        // The scale's thread writes _lastReadWeight and the UI thread takes it, under this lock.
+        private readonly object _weightLock = new object();
 
         public POSView()
         {
@@ -189,7 +191,7 @@ namespace Jaltatec.Views
                 {
                     // The weight is held until a click on a product sold by weight uses it, and
                     // is never tied to one product.
-                    _lastReadWeight = weight; // تخزين الوزن في المتغير دون استهلاك البافر
+                    lock (_weightLock) _lastReadWeight = weight; // تخزين الوزن في المتغير دون استهلاك البافر
                 }
             }
             catch (TimeoutException)
@@ -470,13 +472,15 @@ namespace Jaltatec.Views
                     if (product != null)
                     {
                         // 1. هل الميزان متصل وتم قراءة وزن؟ (أولوية قصوى للأصناف الموزونة)
-                        if (_lastReadWeight > 0 && (product.IsComposite || product.IsVariableWeight))
+                        // The weight is read and cleared in one step, so a reading is not used
+                        // twice and one that arrives meanwhile is not lost.
+                        decimal scaleWeight = 0;
+                        if (product.IsComposite || product.IsVariableWeight) lock (_weightLock) { scaleWeight = _lastReadWeight; _lastReadWeight = 0; }
+                        if (scaleWeight > 0)
                         {
                             // A positive scale weight goes to the next product sold by weight, the
-                            // kind that would otherwise ask for a manual weight below. It is then
-                            // cleared so the same reading is not used twice.
-                            AddToCart(product, _lastReadWeight);
-                            _lastReadWeight = 0; // مسح الوزن بعد الإضافة
+                            // kind that would otherwise ask for a manual weight below.
+                            AddToCart(product, scaleWeight);
                             return;
                         }
 
