@@ -232,7 +232,9 @@ namespace Jaltatec.Views
                 {
                     try
                     {
-                        printDlg.PrintQueue = new LocalPrintServer().GetPrintQueue(defaultPrinter);
+                        // The queue keeps its own handle, so the server is released here.
+                        using var printServer = new LocalPrintServer();
+                        printDlg.PrintQueue = printServer.GetPrintQueue(defaultPrinter);
                         silentPrinted = true;
                     }
                     catch { silentPrinted = false; }

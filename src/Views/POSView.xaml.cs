@@ -1144,8 +1144,9 @@ namespace Jaltatec.Views
                     try
                     {
                         // GetPrintQueue throws for an unknown name, and that case falls back to
-                        // the dialog.
-                        printDialog.PrintQueue = new System.Printing.LocalPrintServer().GetPrintQueue(defaultPrinterName);
+                        // the dialog. The queue keeps its own handle, so the server is released here.
+                        using var printServer = new System.Printing.LocalPrintServer();
+                        printDialog.PrintQueue = printServer.GetPrintQueue(defaultPrinterName);
                         printerFound = true;
                     }
                     catch { printerFound = false; }
