@@ -81,6 +81,14 @@ namespace Jaltatec.Views
         /// Price of one unit (base or large) for a customer tier. Tier names are compared
         /// case-sensitively, and any other tier string gets SalePrice whatever the unit.
         /// </summary>
+        /// <summary>
+        /// The unit of a saved line is not stored, so a held bill's or quotation's line counts as
+        /// large unit when its price equals the product's current LargeUnitSalePrice or its carton
+        /// price for the given tier.
+        /// </summary>
+        private bool IsSavedAsLargeUnit(InvoiceDetail item, string customerTier) =>
+            item.Product.HasLargeUnit && (item.UnitTestPrice == item.Product.LargeUnitSalePrice || item.UnitTestPrice == DeterminePrice(item.Product, true, customerTier));
+
         private decimal DeterminePrice(Product product, bool isLargeUnit, string customerTier)
         {
             // A missing conversion counts as 1, so the large-unit price then equals the base-unit
@@ -1211,9 +1219,8 @@ namespace Jaltatec.Views
                     using (var db = new OperaPosDbContext()) tier = db.Customers.Find(invoice.CustomerId ?? 0)?.PriceTier ?? "Retail";
                     foreach (var item in invoice.InvoiceDetails)
                     {
-                        // The unit is not saved, so a carton line is told by its price, as a
-                        // quotation's is, and gets back its conversion for stock.
-                        bool isLargeUnit = item.Product.HasLargeUnit && (item.UnitTestPrice == item.Product.LargeUnitSalePrice || item.UnitTestPrice == DeterminePrice(item.Product, true, tier));
+                        // A carton line gets back its conversion for stock.
+                        bool isLargeUnit = IsSavedAsLargeUnit(item, tier);
                         _cartItems.Add(new CartItem
                         {
                             ProductID = item.ProductId,
@@ -1695,11 +1702,8 @@ namespace Jaltatec.Views
                         decimal factor = 1;
                         string unitName = "قطعة";
 
-                        // The unit is not saved, so a line counts as large unit when its saved
-                        // price equals the product's current LargeUnitSalePrice or its carton
-                        // price for the quotation's tier. Otherwise it loads as base unit with a
-                        // factor of 1.
-                        if (item.Product.HasLargeUnit && (item.UnitTestPrice == item.Product.LargeUnitSalePrice || item.UnitTestPrice == DeterminePrice(item.Product, true, tier)))
+                        // Otherwise it loads as base unit with a factor of 1.
+                        if (IsSavedAsLargeUnit(item, tier))
                         {
                             isLargeUnit = true;
                             factor = item.Product.LargeUnitConversion ?? 1;
