@@ -13,7 +13,7 @@ namespace Jaltatec.Services
 {
     public partial class DataSyncService
     {
-        // 👇👇👇 الدالة السحرية: جمع البيانات للتقارير الذكية 👇👇👇
+        // جمع البيانات للتقارير الذكية
         private SyncAIReports GetAIReports(OperaPosDbContext context, string currencySymbol)
         {
             // Any exception in any section below drops the whole report, and the caller receives

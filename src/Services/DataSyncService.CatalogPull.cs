@@ -15,10 +15,10 @@ namespace Jaltatec.Services
     public partial class DataSyncService
     {
         private readonly string ApiUrl = Properties.Settings.Default.SyncServerUrl + "/api/sync-data";
-         public async Task PullCatalogAsync()
+        public async Task PullCatalogAsync()
         {
             string url = Properties.Settings.Default.SyncServerUrl + "/api/pull-catalog"; 
-            string cloudKeyPath = Jaltatec.Helpers.AppPaths.GetCloudKeyPath();
+            string cloudKeyPath = AppPaths.GetCloudKeyPath();
             
             // Without a key file no request is made.
             if (!File.Exists(cloudKeyPath)) 

@@ -17,12 +17,12 @@ namespace Jaltatec.Services
         {
             try
             {
-                if (System.IO.File.Exists("appsettings.json"))
+                if (File.Exists("appsettings.json"))
                 {
-                    string configText = System.IO.File.ReadAllText("appsettings.json");
+                    string configText = File.ReadAllText("appsettings.json");
                     // The match is case-insensitive anywhere in the file, so a multi-tenant setup
                     // returns here with no report, backup or deletion.
-                    var match = System.Text.RegularExpressions.Regex.Match(configText, "\"IsMultiTenant\"\\s*:\\s*true", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var match = Regex.Match(configText, "\"IsMultiTenant\"\\s*:\\s*true", RegexOptions.IgnoreCase);
                     if (match.Success) return; // إيقاف المزامنة التلقائية للشركات
                 }
 
@@ -39,9 +39,9 @@ namespace Jaltatec.Services
                 string backupFilePath = await SendEodReportWithBackupAsync(dashboardSummary, currencySymbol);
 
                 // حذف ملف النسخة الاحتياطية بعد الإرسال الناجح لتوفير المساحة
-                if (!string.IsNullOrEmpty(backupFilePath) && System.IO.File.Exists(backupFilePath))
+                if (!string.IsNullOrEmpty(backupFilePath) && File.Exists(backupFilePath))
                 {
-                    System.IO.File.Delete(backupFilePath);
+                    File.Delete(backupFilePath);
                 }
             }
             catch (Exception ex)
@@ -180,7 +180,7 @@ namespace Jaltatec.Services
                     // A negative yesterday figure makes the percentage negative, and Math.Abs
                     // shows its size, e.g. yesterday -200 and today 100 gives (300 / -200) * 100 =
                     // -150, shown as 150%.
-                    decimal percent = yesterdayNetSales != 0 ? ((netSales - yesterdayNetSales) / (decimal)yesterdayNetSales) * 100m : 100m;
+                    decimal percent = yesterdayNetSales != 0 ? ((netSales - yesterdayNetSales) / yesterdayNetSales) * 100m : 100m;
                     trendText = $"الأداء يتحسن! صافي المبيعات ارتفع بنسبة {Math.Abs(percent):N0}% عن أمس 📈. ";
                 }
                 else
@@ -216,7 +216,7 @@ namespace Jaltatec.Services
                 string stockWarning = lowStock > 0 ? $" انتبه! يوجد {lowStock} أصناف قاربت على النفاذ." : " المخزون في حالة ممتازة.";
                 string profitWarning = $" صافي الربح الفعلي حتى اللحظة {currencySymbol} {netProfit:N0}.";
 
-                var summary = new SyncDashboardSummary
+                return new SyncDashboardSummary
                 {
                     GrossSales = grossSales,
                     ReturnsVal = returnsVal,
@@ -231,8 +231,6 @@ namespace Jaltatec.Services
                     ActiveShiftName = activeShiftName,
                     StorySummary = trendText + tenantImpactText + stockWarning + profitWarning
                 };
-
-                return summary;
             }
             catch (Exception ex)
             {
