@@ -19,7 +19,7 @@ namespace Jaltatec.Helpers
                 var expenses = new Account { AccountCode = "5000", AccountName = "المصاريف", AccountType = "Expense", Level = 1, Balance = 0 };
                 context.Accounts.AddRange(assets, liabilities, equity, revenue, expenses);
                 context.SaveChanges();
-                var assetsChild1 = new Account
+                var currentAssets = new Account
                 {
                     AccountCode = "1100",
                     AccountName = "الأصول المتداولة",
@@ -29,7 +29,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var assetsChild2 = new Account
+                var nonCurrentAssets = new Account
                 {
                     AccountCode = "1200",
                     AccountName = "الأصول غير المتداولة",
@@ -38,7 +38,7 @@ namespace Jaltatec.Helpers
                     Level = 2,
                     Balance = 0
                 };
-                var liabilitiesChild1 = new Account
+                var currentLiabilities = new Account
                 {
                     AccountCode = "2100",
                     AccountName = "الخصوم المتداولة",  // الموردين، مصروفات مستحقة
@@ -47,7 +47,7 @@ namespace Jaltatec.Helpers
                     Level = 2,
                     Balance = 0
                 };
-                var liabilitiesChild2 = new Account
+                var longTermLiabilities = new Account
                 {
                     AccountCode = "2200",
                     AccountName = "خصوم طويلة الأجل",  // قروض طويلة الأجل
@@ -56,7 +56,7 @@ namespace Jaltatec.Helpers
                     Level = 2,
                     Balance = 0
                 };
-                var equityChild1 = new Account
+                var capital = new Account
                 {
                     AccountCode = "3100",
                     AccountName = "رأس المال",
@@ -66,7 +66,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var equityChild2 = new Account
+                var drawings = new Account
                 {
                     AccountCode = "3200",
                     AccountName = "المسحوبات",
@@ -76,7 +76,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var equityChild3 = new Account
+                var retainedEarnings = new Account
                 {
                     AccountCode = "3300",
                     AccountName = "الأرباح المحتجزة",
@@ -86,7 +86,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var equityChild4 = new Account
+                var netProfitOrLoss = new Account
                 {
                     AccountCode = "3400",
                     AccountName = "صافي الربح / الخسارة",
@@ -95,7 +95,7 @@ namespace Jaltatec.Helpers
                     Level = 2,
                     Balance = 0
                 };
-                var revenueChild1 = new Account
+                var salesRevenue = new Account
                 {
                     AccountCode = "4100",
                     AccountName = "إيرادات المبيعات",
@@ -105,7 +105,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var revenueChild2 = new Account
+                var serviceRevenue = new Account
                 {
                     AccountCode = "4200",
                     AccountName = "إيرادات خدمات",
@@ -115,7 +115,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var revenueChild3 = new Account
+                var otherRevenue = new Account
                 {
                     AccountCode = "4300",
                     AccountName = "إيرادات أخرى",
@@ -125,7 +125,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var revenueChild4 = new Account
+                var salesDiscounts = new Account
                 {
                     AccountCode = "4400",
                     AccountName = "خصومات المبيعات",
@@ -134,7 +134,7 @@ namespace Jaltatec.Helpers
                     Level = 2,
                     Balance = 0
                 };
-                var expenseChild1 = new Account
+                var costOfGoodsSold = new Account
                 {
                     AccountCode = "5100",
                     AccountName = "تكلفة البضاعة المباعة",
@@ -144,7 +144,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var expenseChild2 = new Account
+                var operatingExpenses = new Account
                 {
                     AccountCode = "5200",
                     AccountName = "المصاريف التشغيلية",
@@ -154,7 +154,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var expenseChild3 = new Account
+                var adminExpenses = new Account
                 {
                     AccountCode = "5300",
                     AccountName = "المصاريف الإدارية والعمومية",
@@ -163,7 +163,7 @@ namespace Jaltatec.Helpers
                     Level = 2,
                     Balance = 0
                 };
-                var expenseChild4 = new Account
+                var sellingExpenses = new Account
                 {
                     AccountCode = "5400",
                     AccountName = "مصاريف التسويق والبيع",
@@ -173,7 +173,7 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
 
-                var expenseChild5 = new Account
+                var otherExpenses = new Account
                 {
                     AccountCode = "5500",
                     AccountName = "مصاريف أخرى",
@@ -183,23 +183,23 @@ namespace Jaltatec.Helpers
                     Balance = 0
                 };
                 context.Accounts.AddRange(
-                    assetsChild1,
-                    assetsChild2,
-                    liabilitiesChild1,
-                    liabilitiesChild2,
-                     equityChild1,
-                    equityChild2,
-                    equityChild3,
-                    equityChild4,
-                    revenueChild1,
-                    revenueChild2,
-                    revenueChild3,
-                    revenueChild4,
-                    expenseChild1,
-                    expenseChild2,
-                    expenseChild3,
-                    expenseChild4,
-                    expenseChild5
+                    currentAssets,
+                    nonCurrentAssets,
+                    currentLiabilities,
+                    longTermLiabilities,
+                    capital,
+                    drawings,
+                    retainedEarnings,
+                    netProfitOrLoss,
+                    salesRevenue,
+                    serviceRevenue,
+                    otherRevenue,
+                    salesDiscounts,
+                    costOfGoodsSold,
+                    operatingExpenses,
+                    adminExpenses,
+                    sellingExpenses,
+                    otherExpenses
                 );
 
                 context.SaveChanges();
@@ -211,7 +211,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "1110",
                     AccountName = "الصندوق",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -221,7 +221,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "1120",
                     AccountName = "البنك",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -231,18 +231,18 @@ namespace Jaltatec.Helpers
                     AccountCode = "1130",
                     AccountName = "العملاء",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
 
-                // حسابات جديدة لـ الأصول المتداولة
+                // حسابات أخرى للأصول المتداولة
                 thirdLevelAccounts.Add(new Account
                 {
                     AccountCode = "1140",
                     AccountName = "أوراق قبض",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -252,7 +252,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "1150",
                     AccountName = "مخزون بضائع",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -262,7 +262,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "1160",
                     AccountName = "مصاريف مدفوعة مقدماً",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -272,7 +272,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "1170",
                     AccountName = "سلف موظفين",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -282,7 +282,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "1180",
                     AccountName = "تأمينات مدفوعة",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild1.AccountId,
+                    ParentAccountId = currentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -293,7 +293,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "2110",
                     AccountName = "الموردين",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -303,7 +303,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "2120",
                     AccountName = "أوراق دفع",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -313,18 +313,18 @@ namespace Jaltatec.Helpers
                     AccountCode = "2130",
                     AccountName = "مصروفات مستحقة",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
 
-                // حسابات جديدة للخصوم المتداولة
+                // حسابات أخرى للخصوم المتداولة
                 thirdLevelAccounts.Add(new Account
                 {
                     AccountCode = "2140",
                     AccountName = "إيرادات مقدمة",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -334,7 +334,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "2150",
                     AccountName = "أمانات للغير",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -344,7 +344,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "2160",
                     AccountName = "ضريبة القيمة المضافة - مدخلات",
                     AccountType = "Asset",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -354,7 +354,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "2170",
                     AccountName = "رواتب مستحقة",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -363,7 +363,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "2180",
                     AccountName = "قروض قصيرة الأجل",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild1.AccountId,
+                    ParentAccountId = currentLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -375,18 +375,18 @@ namespace Jaltatec.Helpers
                     AccountCode = "2210",
                     AccountName = "قروض طويلة الأجل",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild2.AccountId,
+                    ParentAccountId = longTermLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
 
-                // حسابات جديدة للخصوم طويلة الأجل
+                // حسابات أخرى للخصوم طويلة الأجل
                 thirdLevelAccounts.Add(new Account
                 {
                     AccountCode = "2220",
                     AccountName = "التزامات طويلة الأجل أخرى",
                     AccountType = "Liability",
-                    ParentAccountId = liabilitiesChild2.AccountId,
+                    ParentAccountId = longTermLiabilities.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -397,7 +397,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5110",
                     AccountName = "مشتريات",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild1.AccountId,
+                    ParentAccountId = costOfGoodsSold.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -407,7 +407,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5120",
                     AccountName = "مصاريف نقل المشتريات",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild1.AccountId,
+                    ParentAccountId = costOfGoodsSold.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -417,7 +417,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5210",
                     AccountName = "رواتب وأجور",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild2.AccountId,
+                    ParentAccountId = operatingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -427,7 +427,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5220",
                     AccountName = "إيجار",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild2.AccountId,
+                    ParentAccountId = operatingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -437,7 +437,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5230",
                     AccountName = "كهرباء وماء",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild2.AccountId,
+                    ParentAccountId = operatingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -447,7 +447,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5240",
                     AccountName = "صيانة وإصلاح",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild2.AccountId,
+                    ParentAccountId = operatingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -457,7 +457,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5250",
                     AccountName = "هاتف وإنترنت",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild2.AccountId,
+                    ParentAccountId = operatingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -467,7 +467,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5310",
                     AccountName = "قرطاسية ومطبوعات",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild3.AccountId,
+                    ParentAccountId = adminExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -477,7 +477,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5320",
                     AccountName = "رسوم حكومية وتراخيص",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild3.AccountId,
+                    ParentAccountId = adminExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -487,7 +487,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5330",
                     AccountName = "مصاريف بنكية",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild3.AccountId,
+                    ParentAccountId = adminExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -497,7 +497,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5340",
                     AccountName = "ضيافة ونثريات",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild3.AccountId,
+                    ParentAccountId = adminExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -507,7 +507,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5410",
                     AccountName = "إعلانات وحملات تسويقية",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild4.AccountId,
+                    ParentAccountId = sellingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -517,7 +517,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5420",
                     AccountName = "عمولات مبيعات",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild4.AccountId,
+                    ParentAccountId = sellingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -527,7 +527,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5430",
                     AccountName = "تعبئة وتغليف",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild4.AccountId,
+                    ParentAccountId = sellingExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -537,7 +537,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5510",
                     AccountName = "خسائر فروقات عملة",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild5.AccountId,
+                    ParentAccountId = otherExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -547,7 +547,7 @@ namespace Jaltatec.Helpers
                     AccountCode = "5520",
                     AccountName = "خسائر تالف وفاقد",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild5.AccountId,
+                    ParentAccountId = otherExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
@@ -557,23 +557,23 @@ namespace Jaltatec.Helpers
                     AccountCode = "5530",
                     AccountName = "غرامات ومخالفات",
                     AccountType = "Expense",
-                    ParentAccountId = expenseChild5.AccountId,
+                    ParentAccountId = otherExpenses.AccountId,
                     Level = 3,
                     Balance = 0
                 });
 
-                var AssetsfxedIncome =
+                var fixedAssets =
                 new Account
                 {
                     AccountCode = "1210",
                     AccountName = "الأصول الثابتة",
                     AccountType = "Asset",
-                    ParentAccountId = assetsChild2.AccountId,
+                    ParentAccountId = nonCurrentAssets.AccountId,
                     Level = 3,
                     Balance = 0
                 };
 
-                thirdLevelAccounts.Add(AssetsfxedIncome);
+                thirdLevelAccounts.Add(fixedAssets);
 
 
                 context.Accounts.AddRange(thirdLevelAccounts);
@@ -583,50 +583,50 @@ namespace Jaltatec.Helpers
                 // حسابات الأصول الثابتة (الفرع الرابع)
                 fourthLevelAccounts.Add(new Account
                 {
-                    AccountCode = "1211", // رقم جديد مستقل عن الأب
+                    AccountCode = "1211",
                     AccountName = "مباني",
                     AccountType = "Asset",
-                    ParentAccountId = AssetsfxedIncome.AccountId,
+                    ParentAccountId = fixedAssets.AccountId,
                     Level = 4,
                     Balance = 0
                 });
 
                 fourthLevelAccounts.Add(new Account
                 {
-                    AccountCode = "1212", // رقم جديد مستقل عن الأب
+                    AccountCode = "1212",
                     AccountName = "آلات",
                     AccountType = "Asset",
-                    ParentAccountId = AssetsfxedIncome.AccountId,
+                    ParentAccountId = fixedAssets.AccountId,
                     Level = 4,
                     Balance = 0
                 });
 
                 fourthLevelAccounts.Add(new Account
                 {
-                    AccountCode = "1213", // رقم جديد مستقل عن الأب
+                    AccountCode = "1213",
                     AccountName = "سيارات",
                     AccountType = "Asset",
-                    ParentAccountId = AssetsfxedIncome.AccountId,
+                    ParentAccountId = fixedAssets.AccountId,
                     Level = 4,
                     Balance = 0
                 });
 
                 fourthLevelAccounts.Add(new Account
                 {
-                    AccountCode = "1214", // رقم جديد مستقل عن الأب
+                    AccountCode = "1214",
                     AccountName = "أثاث ومفروشات",
                     AccountType = "Asset",
-                    ParentAccountId = AssetsfxedIncome.AccountId,
+                    ParentAccountId = fixedAssets.AccountId,
                     Level = 4,
                     Balance = 0
                 });
 
                 fourthLevelAccounts.Add(new Account
                 {
-                    AccountCode = "1215", // رقم جديد مستقل عن الأب
+                    AccountCode = "1215",
                     AccountName = "أجهزة كمبيوتر",
                     AccountType = "Asset",
-                    ParentAccountId = AssetsfxedIncome.AccountId,
+                    ParentAccountId = fixedAssets.AccountId,
                     Level = 4,
                     Balance = 0
                 });
