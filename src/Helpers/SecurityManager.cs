@@ -5,7 +5,7 @@ using System.Windows;
 using Jaltatec.Models;
 namespace Jaltatec.Helpers
 {
-    // هذا هو الكلاس الخاص بنظام الرقابة والحماية المرحلة الأولى
+    // هذا هو الكلاس الخاص بنظام الرقابة والحماية
     public static class SecurityManager
     {
         public static void LogActivity(string actionType, string description, decimal value = 0)

@@ -39,7 +39,7 @@ namespace Jaltatec.Views
             }
         }
 
-        // 🚨 الدالة الجديدة لمعالجة زر التعديل
+        // معالجة زر التعديل
         private void BtnEdit_Click(object sender, RoutedEventArgs e)
         {
             // The edit button's Tag is bound to the whole row object, not its id.
@@ -75,7 +75,7 @@ namespace Jaltatec.Views
             }
         }
 
-        // تطوير دالة الحفظ لتدعم الإضافة والتعديل معاً
+        // دالة الحفظ تدعم الإضافة والتعديل معاً
         private void BtnSaveCurrency_Click(object sender, RoutedEventArgs e)
         {
             // The rate is parsed with the current culture. Empty name or code, or an unparsable
@@ -152,7 +152,7 @@ namespace Jaltatec.Views
             btnSaveCurrency.Foreground = System.Windows.Media.Brushes.White;
         }
 
-        // 🚨 الدالة الجديدة لمعالجة زر الحذف
+        // معالجة زر الحذف
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
             // The delete button's Tag is bound to CurrencyId, so it holds an int.

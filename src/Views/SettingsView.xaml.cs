@@ -29,7 +29,7 @@ namespace Jaltatec.Views
         public SettingsView()
         {
             InitializeComponent();
-            LoadInstalledPrinters(); // 👈 تحميل الطابعات
+            LoadInstalledPrinters(); // تحميل الطابعات
             LoadSettings();
             LoadLicenseInfo();
         }
@@ -98,7 +98,7 @@ namespace Jaltatec.Views
             }
         }
 
-        // 👇 2️⃣ حدث نسخ كود الجهاز تلقائياً عند الضغط 👇
+        // حدث نسخ كود الجهاز تلقائياً عند الضغط
         private void BtnCopyID_Click(object sender, RoutedEventArgs e)
         {
             // Nothing is copied when the ID box is empty.
@@ -109,7 +109,7 @@ namespace Jaltatec.Views
             }
         }
 
-        // 👇 حفظ الترخيص الجديد (مع تحديث العرض فوراً) 👇
+        // حفظ الترخيص الجديد (مع تحديث العرض فوراً)
         private void BtnUpdateLicense_Click(object sender, RoutedEventArgs e)
         {
             string newKey = txtLicenseKey.Text.Trim();
@@ -210,8 +210,8 @@ namespace Jaltatec.Views
                 }
             }
 
-            // 👈 تحميل الطابعة المحفوظة في قائمة الاختيار
-            var savedPrinter = Jaltatec.Properties.Settings.Default.DefaultPrinter;
+            // تحميل الطابعة المحفوظة في قائمة الاختيار
+            var savedPrinter = Properties.Settings.Default.DefaultPrinter;
             // The printer selection comes from the application settings, not from the PrinterName
             // column saved to the database. A saved printer that is no longer installed leaves
             // nothing selected.
@@ -274,7 +274,7 @@ namespace Jaltatec.Views
                     settings.CompanyPhone = txtPhone.Text;
                     settings.CurrencySymbol = txtCurrency.Text;
 
-                    // 👇 حفظ اسم الطابعة المختارة في الداتابيس
+                    // حفظ اسم الطابعة المختارة في الداتابيس
                     settings.PrinterName = cmbPrinters.SelectedItem?.ToString() ?? "";
                     // An unset check box saves as disabled, and no selected port saves an empty
                     // string.
@@ -312,18 +312,18 @@ namespace Jaltatec.Views
 
                     db.SaveChanges();
 
-                    // 👇 2️⃣ تحديث الرمز المالي فورياً في النظام بعد الحفظ 👇
+                    // تحديث الرمز المالي فورياً في النظام بعد الحفظ
                     App.CurrencySymbol = settings.CurrencySymbol;
                 }
 
-                // 👈 حفظ اسم الطابعة في إعدادات البرنامج (خارج الداتابيس لسرعة الوصول)
+                // حفظ اسم الطابعة في إعدادات البرنامج (خارج الداتابيس لسرعة الوصول)
                 if (cmbPrinters.SelectedItem != null)
                 {
                     // Only a non-null selection is written here. With no printer selected, the
                     // previous default stays in application settings while the database gets an
                     // empty name.
-                    Jaltatec.Properties.Settings.Default.DefaultPrinter = cmbPrinters.SelectedItem.ToString();
-                    Jaltatec.Properties.Settings.Default.Save();
+                    Properties.Settings.Default.DefaultPrinter = cmbPrinters.SelectedItem.ToString();
+                    Properties.Settings.Default.Save();
                 }
 
                 MessageBox.Show("تم حفظ الإعدادات بنجاح. قد تتطلب بعض الإعدادات (مثل الميزان) إغلاق وفتح شاشة المبيعات لتطبيقها.", "تم", MessageBoxButton.OK, MessageBoxImage.Information);
