@@ -68,11 +68,11 @@ namespace Jaltatec.Services
                                     // ثم نفلترها لتجنب خطأ الـ Warning بخصوص NULL
                                     // =========================================================
                                     var localProductsDict = context.Products
-                                        .ToList() // <--- أهم خطوة: تحميل آمن في الذاكرة
+                                        .ToList() // تحميل آمن في الذاكرة
                                         .Where(p => !string.IsNullOrWhiteSpace(p.Barcode))
                                         .GroupBy(p => p.Barcode)
                                         .Select(g => g.First())
-                                        .ToDictionary(p => p.Barcode!); // آمن الآن لأن الفلترة خارج SQL
+                                        .ToDictionary(p => p.Barcode!); // آمن لأن الفلترة خارج SQL
 
                                     // =========================================================
                                     // 2. نجلب الخلطات هي الأخرى للذاكرة لتجنب مشاكل الـ Types

@@ -160,7 +160,7 @@ namespace Jaltatec.Services
 
                 decimal yesterdayNetSales = yesterdayGross + yesterdayReturns;
 
-                // توليد القصة الذكية الصافية والمنطقية خالية من أي خلل حسابي
+                // توليد القصة الذكية من صافي المبيعات
                 string trendText = "";
                 // Branch order matters: zero net is handled first, and a zero yesterday with
                 // positive today is handled next, before any percentage is computed.
@@ -188,8 +188,8 @@ namespace Jaltatec.Services
                     trendText = "صافي المبيعات اليوم أقل من الأمس، لنراقب المرتجعات والمبيعات بحذر. ";
                 }
 
-                // إضافة تميز بشري ديناميكي: تكريم أفضل موظف مبيعات عبر الفواتير
-                string tenantImpactText = "";
+                // تكريم أفضل موظف مبيعات عبر الفواتير
+                string topSalespersonText = "";
                 // There is no TransactionType filter, so sales and returns both count toward each
                 // user's net total; users who share a FullName are merged into one group.
                 var topSalespersonInvoices = context.InvoiceHeaders.AsNoTracking()
@@ -204,11 +204,11 @@ namespace Jaltatec.Services
                 // is added.
                 if (topSalespersonInvoices != null && topSalespersonInvoices.NetTotal > 0)
                 {
-                    tenantImpactText = $" نجم اليوم هو ({topSalespersonInvoices.Name}) بصافي مبيعات {topSalespersonInvoices.NetTotal:N0}.";
+                    topSalespersonText = $" نجم اليوم هو ({topSalespersonInvoices.Name}) بصافي مبيعات {topSalespersonInvoices.NetTotal:N0}.";
                 }
                 else if (topSalespersonInvoices != null && topSalespersonInvoices.NetTotal <= 0)
                 {
-                    tenantImpactText = " لم يحقق أي موظف صافي مبيعات إيجابي بعد.";
+                    topSalespersonText = " لم يحقق أي موظف صافي مبيعات إيجابي بعد.";
                 }
 
                 // A product with stock of 5 or less counts as low, and a null IsService or
@@ -229,7 +229,7 @@ namespace Jaltatec.Services
                     NetProfit = netProfit,
                     LowStockCount = lowStock,
                     ActiveShiftName = activeShiftName,
-                    StorySummary = trendText + tenantImpactText + stockWarning + profitWarning
+                    StorySummary = trendText + topSalespersonText + stockWarning + profitWarning
                 };
             }
             catch (Exception ex)
