@@ -16,7 +16,7 @@ namespace Jaltatec.Views
     /// <summary>
     /// Interaction logic for AccountsView.xaml
     /// </summary>
-    public partial class AccountsView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class AccountsView : UserControl
     {
         private void LoadDailySummaries2()
         {

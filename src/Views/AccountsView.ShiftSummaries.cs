@@ -93,7 +93,7 @@ namespace Jaltatec.Views
                     }
                     // Rows are plain models filled before the context is disposed, newest shift
                     // first.
-                    dgDailySummary2.ItemsSource = list;
+                    dgShiftSummary.ItemsSource = list;
                 }
             }
             catch (Exception ex)

@@ -31,7 +31,7 @@ namespace Jaltatec.Views
 
     public class DailySummaryModel
     {
-        public System.DateTime Date { get; set; }
+        public DateTime Date { get; set; }
         public decimal TotalSales { get; set; }
         public decimal CashSalesAmount { get; set; }
         public decimal CreditSalesAmount { get; set; }
@@ -50,7 +50,7 @@ namespace Jaltatec.Views
     public class DateGroupedTransactions
     {
         public string HeaderTitle { get; set; }
-        public System.DateTime Date { get; set; }
+        public DateTime Date { get; set; }
         public List<SimpleTransaction> Transactions { get; set; }
     }
 }

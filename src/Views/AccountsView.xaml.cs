@@ -38,7 +38,7 @@ namespace Jaltatec.Views
                 };
 
                 // Raise the event on the parent element
-                var parent = ((System.Windows.Controls.Control)sender).Parent as UIElement;
+                var parent = ((Control)sender).Parent as UIElement;
                 parent?.RaiseEvent(eventArg);
             }
         }
