@@ -117,7 +117,7 @@ public partial class CustomersUserControl : UserControl
                 {
                     var journalEntry = new JournalEntry
                     {
-                        EntryDate = System.DateTime.Now,
+                        EntryDate = DateTime.Now,
                         Description = "إثبات رصيد افتتاحي للعميل: " + newCustomer.CustomerName,
                         ReferenceType = "OpeningBalance"
                     };
@@ -165,7 +165,7 @@ public partial class CustomersUserControl : UserControl
 
             LoadCustomers();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             MessageBox.Show("حدث خطأ أثناء الحفظ: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
         }

@@ -40,15 +40,15 @@ namespace Jaltatec.Views
                 // GenerateIncomeStatement.
                 if (report.NetIncome >= 0)
                 {
-                    brdNetIncome.Background = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#1B2A1F"));
-                    brdNetIncome.BorderBrush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#00C851"));
-                    txtNetIncome.Foreground = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#00C851"));
+                    brdNetIncome.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1B2A1F"));
+                    brdNetIncome.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#00C851"));
+                    txtNetIncome.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#00C851"));
                 }
                 else
                 {
-                    brdNetIncome.Background = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#2A1B1B"));
-                    brdNetIncome.BorderBrush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF4444"));
-                    txtNetIncome.Foreground = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF4444"));
+                    brdNetIncome.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#2A1B1B"));
+                    brdNetIncome.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF4444"));
+                    txtNetIncome.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF4444"));
                 }
             }
             catch (Exception ex)
