@@ -17,7 +17,7 @@ namespace Jaltatec.Views
         public decimal Amount { get; set; }
         public bool IsIncoming { get; set; }
 
-        // خاصية جديدة لعرض المبلغ مع الإشارة والعملة
+        // خاصية لعرض المبلغ مع الإشارة والعملة
         public string AmountDisplay
         {
             get
@@ -51,7 +51,7 @@ namespace Jaltatec.Views
                 var list = db.Accounts
                              .Where(a => !parentIds.Contains(a.AccountId))
                              .OrderBy(a => a.AccountCode)
-                             .ToList() // <--- أضفنا هذا لإجبار السيرفر على جلب البيانات
+                             .ToList() // لإجبار السيرفر على جلب البيانات
                              .Select(a => new { a.AccountId, Name = $"{a.AccountCode} - {a.AccountName}" })
                              .ToList();
 
@@ -146,7 +146,7 @@ namespace Jaltatec.Views
                         Debit = d,
                         Credit = c,
                         RunningBalance = currentBalance,
-                        EntryId = line.EntryId // <--- تخزين الرقم هنا
+                        EntryId = line.EntryId // تخزين رقم القيد
                     });
                 }
 

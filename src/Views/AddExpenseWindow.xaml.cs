@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
-using Jaltatec.Models; // مهم
+using Jaltatec.Models;
 
 namespace Jaltatec.Views
 {
@@ -57,7 +57,7 @@ namespace Jaltatec.Views
                 // This value is kept only when no shift is open.
                 int refId = new Random().Next(1000, 9999); // معرف وهمي
 
-                // محاولة ذكية: التحقق هل توجد وردية مفتوحة؟
+                // التحقق هل توجد وردية مفتوحة؟
                 // إذا كان نعم، فربطه بالوردية كسحب (Withdrawal) ليخصم من التسوية
                 var shift = ctx.WorkShifts.FirstOrDefault(s => s.Status == "Open");
                 if (shift != null)

@@ -55,7 +55,7 @@ public partial class CustomerStatementWindow : Window
                 txtCustomerName.Text = $"العميل: {customer.CustomerName}";
                 txtCustomerPhone.Text = $"الهاتف: {customer.Phone ?? "غير مسجل"}";
 
-                // 🚨 جلب جميع سطور المحاسبة المرتبطة بحساب العملاء (1130) والمرتبطة بهذا العميل تحديداً
+                // جلب جميع سطور المحاسبة المرتبطة بحساب العملاء (1130) والمرتبطة بهذا العميل تحديداً
                 // نرتبها زمنياً تصاعدياً لسحب الرصيد بشكل منطقي، وسنعرضها تنازلياً في النهاية
                 var entries = context.JournalEntryLines
                     .Include(l => l.JournalEntry)
