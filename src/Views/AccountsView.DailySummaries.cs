@@ -15,7 +15,7 @@ public partial class AccountsView : UserControl
         using var context = new OperaPosDbContext();
 
         var invoices = context.InvoiceHeaders.Include(i => i.InvoiceDetails).ThenInclude(d => d.Product)
-            .Where(i => i.Status == "Completed" && (i.TransactionType == "Sale" || i.TransactionType == "Return") && i.InvoiceDate >= range.Item1 && i.InvoiceDate <= range.Item2).ToList();
+            .Where(i => i.Status == "Completed" && (i.TransactionType == "Sale" || i.TransactionType == "Return") && i.InvoiceDate >= range.Start && i.InvoiceDate <= range.End).ToList();
         
         var cashAccount = context.Accounts.FirstOrDefault(a => a.AccountCode == "1110");
         var cogsAccount = context.Accounts.FirstOrDefault(a => a.AccountCode == "5100");
@@ -27,17 +27,17 @@ public partial class AccountsView : UserControl
             // postings. Distinct keeps an entry with several cash credit lines from being listed
             // twice.
             expenses = context.JournalEntryLines.Include(l => l.JournalEntry)
-                .Where(l => l.AccountId == cashAccount.AccountId && l.Credit > 0 && l.JournalEntry.EntryDate >= range.Item1 && l.JournalEntry.EntryDate <= range.Item2)
+                .Where(l => l.AccountId == cashAccount.AccountId && l.Credit > 0 && l.JournalEntry.EntryDate >= range.Start && l.JournalEntry.EntryDate <= range.End)
                 .Select(l => l.JournalEntry).Distinct()
                 .Where(j => j.ReferenceType != "Invoice_Sale" && j.ReferenceType != "Voucher_Receipt")
                 .ToList();
         }
 
         var workShifts = context.WorkShifts.Include(s => s.User)
-            .Where(s => s.EndTime != null && s.StartTime >= range.Item1 && s.StartTime <= range.Item2)
+            .Where(s => s.EndTime != null && s.StartTime >= range.Start && s.StartTime <= range.End)
             .ToList();
 
-        var vouchers = context.Vouchers.Where(v => v.VoucherType == "Receipt" && v.VoucherDate >= range.Item1 && v.VoucherDate <= range.Item2).ToList();
+        var vouchers = context.Vouchers.Where(v => v.VoucherType == "Receipt" && v.VoucherDate >= range.Start && v.VoucherDate <= range.End).ToList();
 
         // Only days with a completed sale or return, a withdrawal or a receipt voucher get a row,
         // newest first. A day with only a closed shift or only foreign payments is left out.
@@ -99,12 +99,12 @@ public partial class AccountsView : UserControl
 
             // Grouped by payment date over all invoice payments, not only the day's completed
             // invoices. Null and "LOCAL" currencies are skipped.
-            var forQuery = context.InvoicePayments.Where(px => px.PaymentDate.Date == d && px.CurrencyCode != null && px.CurrencyCode != "LOCAL")
+            var foreignGroups = context.InvoicePayments.Where(px => px.PaymentDate.Date == d && px.CurrencyCode != null && px.CurrencyCode != "LOCAL")
                 .GroupBy(px => px.CurrencyCode)
                 .Select(gpx => new { Curr = gpx.Key, Amt = gpx.Sum(x => x.ForeignAmount) })
                 .ToList();
 
-            string dForInfo = forQuery.Any() ? string.Join("\n", forQuery.Select(f => $"{f.Amt:0.##} {f.Curr}")) : "-";
+            string dForInfo = foreignGroups.Any() ? string.Join("\n", foreignGroups.Select(f => $"{f.Amt:0.##} {f.Curr}")) : "-";
 
             // Example: cash 500 plus vouchers 100 minus withdrawals 50 gives 550.
             decimal dCashInBox = dCash + dVoucher - dWith;
