@@ -38,7 +38,7 @@ public partial class CustomersUserControl : UserControl
             // this customer's lines under account 1130, so a positive value means the customer
             // owes: a debit of 500 and a credit of 200 give 300.
             var customers = context.Customers
-                .Where(c => c.IsActive == true)
+                .Where(c => c.IsActive)
                 .Select(c => new CustomerViewModel
                 {
                     CustomerId = c.CustomerId,

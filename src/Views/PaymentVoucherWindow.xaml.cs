@@ -111,7 +111,7 @@ namespace Jaltatec.Views
                         {
                             EntryId = journal.EntryId,
                             AccountId = supplierAccount.AccountId,
-                            SupplierId = _supplierId, // <-- مهم جداً لفك الدين
+                            SupplierId = _supplierId, // مهم جداً لفك الدين
                             Debit = amount,
                             Credit = 0,
                             Description = txtNotes.Text.Trim()
