@@ -27,10 +27,10 @@ namespace Jaltatec.Views
         {
             using (var context = new OperaPosDbContext())
             {
-                var s = context.Suppliers.Find(_supplierId);
-                if (s != null)
+                var supplier = context.Suppliers.Find(_supplierId);
+                if (supplier != null)
                 {
-                    txtSupplierName.Text = s.SupplierName;
+                    txtSupplierName.Text = supplier.SupplierName;
 
                     // سحب رصيد المورد الحالي لإظهاره
                     decimal credit = context.JournalEntryLines.Where(l => l.SupplierId == _supplierId && l.Account!.AccountCode == "2110").Sum(l => l.Credit ?? 0);
