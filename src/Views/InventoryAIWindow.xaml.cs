@@ -56,7 +56,7 @@ namespace Jaltatec.Views
                         .Where(p => p.IsComposite == true || compositeProductIds.Contains(p.ProductId))
                         .ToList();
 
-                    var predictions = new List<Jaltatec.Models.InventoryPredictionModel>();
+                    var predictions = new List<InventoryPredictionModel>();
 
                     // ============================================================
                     // 5. معالجة المنتجات العادية
@@ -100,7 +100,7 @@ namespace Jaltatec.Views
                         if (avgDailySales < 0.1m && recipe.All(c => (c.ChildProduct?.CurrentStock ?? 0) > 0))
                         {
                             bool isNewComposite = (today - compProd.CreatedAt).TotalDays <= 30;
-                            predictions.Add(new Jaltatec.Models.InventoryPredictionModel
+                            predictions.Add(new InventoryPredictionModel
                             {
                                 ProductId = compProd.ProductId,
                                 ProductName = compProd.ProductName,
@@ -145,7 +145,7 @@ namespace Jaltatec.Views
                             }
                         }
 
-                        var compPrediction = new Jaltatec.Models.InventoryPredictionModel
+                        var compPrediction = new InventoryPredictionModel
                         {
                             ProductId = compProd.ProductId,
                             ProductName = compProd.ProductName,
@@ -209,7 +209,7 @@ namespace Jaltatec.Views
             }
         }
 
-        private Jaltatec.Models.InventoryPredictionModel AnalyzeSingleProduct(Product p, decimal currentStock, DateTime startDate, int periodDays, DateTime today)
+        private InventoryPredictionModel AnalyzeSingleProduct(Product p, decimal currentStock, DateTime startDate, int periodDays, DateTime today)
         {
             var mySales = p.InvoiceDetails
                 .Where(d => d.Invoice != null && d.Invoice.InvoiceDate >= startDate && d.Invoice.Status == "Completed" && (d.Invoice.TransactionType == "Sale" || d.Invoice.TransactionType == "Return"))
@@ -222,7 +222,7 @@ namespace Jaltatec.Views
 
             decimal avgDaily = totalSoldQuantity / (decimal)daysPassed;
 
-            var pred = new Jaltatec.Models.InventoryPredictionModel
+            var pred = new InventoryPredictionModel
             {
                 ProductId = p.ProductId,
                 ProductName = p.ProductName,

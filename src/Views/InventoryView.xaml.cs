@@ -69,7 +69,7 @@ namespace Jaltatec.Views
             }
         }
 
-        private void LoadData1()
+        private void LoadProductGrid()
         {
             using (var context = new OperaPosDbContext())
             {
@@ -103,7 +103,7 @@ namespace Jaltatec.Views
             }
         }
 
-        // --- زر تحديث الأسعار (مع الانتظار) ---
+        // --- زر تحديث الأسعار ---
         private async void BtnRefreshProducts_Click(object sender, RoutedEventArgs e)
         {
             // The button stays disabled for the whole pull so repeated clicks cannot start a
@@ -125,7 +125,7 @@ namespace Jaltatec.Views
             }
             finally
             {
-                if (sender is Button btn2) btn2.IsEnabled = true;
+                if (sender is Button button) button.IsEnabled = true;
             }
         }
 
@@ -247,11 +247,11 @@ namespace Jaltatec.Views
             if (product == null) return;
 
             // 2. اختيار الطابعة
-            var pd = new System.Windows.Controls.PrintDialog();
+            var pd = new PrintDialog();
             if (pd.ShowDialog() == true)
             {
                 // 3. تجهيز الملصق
-                var label = new Jaltatec.Views.BarcodeLabel();
+                var label = new BarcodeLabel();
                 label.SetData(product.ProductName, product.Barcode, product.SalePrice);
 
                 // 4. الطباعة
