@@ -133,7 +133,7 @@ namespace Jaltatec.Views
                 {
                     panelWholesaleUnits.Visibility = Visibility.Visible;
                     panelWholesalePrice.Visibility = Visibility.Visible;
-                    panelWholesalePrice2.Visibility = Visibility.Visible;
+                    panelDistributorPrice.Visibility = Visibility.Visible;
                     txtWholesalePrice.Visibility = Visibility.Visible;
                     txtDistributorPrice.Visibility = Visibility.Visible;
                 }
@@ -141,7 +141,7 @@ namespace Jaltatec.Views
                 {
                     panelWholesaleUnits.Visibility = Visibility.Collapsed;
                     panelWholesalePrice.Visibility = Visibility.Collapsed;
-                    panelWholesalePrice2.Visibility = Visibility.Collapsed;
+                    panelDistributorPrice.Visibility = Visibility.Collapsed;
                     txtWholesalePrice.Visibility = Visibility.Collapsed;
                     txtDistributorPrice.Visibility = Visibility.Collapsed;
                 }
@@ -635,8 +635,8 @@ namespace Jaltatec.Views
                             }
 
                             // فحص حساسية الكتالوج لتفعيل المزامنة التلقائية عند إنشاء الوصفة
-                            var currentsSettings = db.AppSettings.FirstOrDefault();
-                            if (currentsSettings == null || !currentsSettings.IsCentralizedCatalog)
+                            var currentSettings = db.AppSettings.FirstOrDefault();
+                            if (currentSettings == null || !currentSettings.IsCentralizedCatalog)
                             {
                                 product.IsSynced = false; // سيرصده محرك المزامنة السينيوري فوراً في الرفع
                             }
