@@ -298,7 +298,7 @@ namespace Jaltatec.Views
                     {
                         // Existence is checked against all stored barcodes. Whether the product is
                         // a recipe or an ordinary item is not checked here.
-                        var allProducts = db.Products.Select(p => p.Barcode).ToHashSet();
+                        var storedBarcodes = db.Products.Select(p => p.Barcode).ToHashSet();
 
                         for (int i = 1; i < lines.Length; i++)
                         {
@@ -317,11 +317,11 @@ namespace Jaltatec.Views
 
                                 // Checks run in order (parent, then child, then quantity), so each
                                 // row reports only its first failure.
-                                if (!allProducts.Contains(parsedItem.ParentBarcode))
+                                if (!storedBarcodes.Contains(parsedItem.ParentBarcode))
                                 {
                                     parsedItem.Status = "خطأ: المركب غير موجود"; parsedItem.IsError = true;
                                 }
-                                else if (!allProducts.Contains(parsedItem.ChildBarcode))
+                                else if (!storedBarcodes.Contains(parsedItem.ChildBarcode))
                                 {
                                     parsedItem.Status = "خطأ: الخام غير موجود"; parsedItem.IsError = true;
                                 }
@@ -399,14 +399,14 @@ namespace Jaltatec.Views
                             // 0.015 × 200 + 2 × 1.5 = 6. A child that is itself composite
                             // contributes its current stored price. The set is never empty, since
                             // each parent here has at least one row.
-                            decimal bestCost = components.Sum(c => c.QuantityNeeded * c.ChildProduct.PurchasePrice);
+                            decimal recipeCost = components.Sum(c => c.QuantityNeeded * c.ChildProduct.PurchasePrice);
                             
                             // Find returns the already tracked entity from productsDict, so the
                             // change is saved below.
                             var parentProd = db.Products.Find(pId);
                             if (parentProd != null)
                             {
-                                parentProd.PurchasePrice = bestCost;
+                                parentProd.PurchasePrice = recipeCost;
                             }
                         }
                         db.SaveChanges();
