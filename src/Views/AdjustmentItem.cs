@@ -23,7 +23,7 @@ namespace Jaltatec.Views
             }
         }
 
-        // الحقل الجديد لسعر التكلفة
+        // سعر التكلفة
         public decimal UnitCost { get; set; }
 
         // سبب المطابقة

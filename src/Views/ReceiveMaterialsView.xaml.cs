@@ -91,13 +91,13 @@ namespace Jaltatec.Views
                 {
                     var jsonString = await response.Content.ReadAsStringAsync();
 
-                    var options = new System.Text.Json.JsonSerializerOptions
+                    var options = new JsonSerializerOptions
                     {
                         PropertyNameCaseInsensitive = true,
                         NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString
                     };
 
-                    var data = System.Text.Json.JsonSerializer.Deserialize<ApprovedRequestResponse>(jsonString, options);
+                    var data = JsonSerializer.Deserialize<ApprovedRequestResponse>(jsonString, options);
 
                     // A response with success false leaves the list as it is and shows no message.
                     if (data != null && data.success)
@@ -161,7 +161,7 @@ namespace Jaltatec.Views
 
             try
             {
-                // [الخطوة 1]: الإدخال في قاعدة البيانات المحلية (المخزون)
+                // الإدخال في قاعدة البيانات المحلية (المخزون)
                 if (!_receivedRequestIds.Contains(selectedShipment.RequestId))
                 {
                     using (var localDb = new OperaPosDbContext())
@@ -205,7 +205,7 @@ namespace Jaltatec.Views
                     _receivedRequestIds.Add(selectedShipment.RequestId);
                 }
 
-                // [الخطوة 2]: إرسال إشعار للسيرفر بأن الاستلام تم
+                // إرسال إشعار للسيرفر بأن الاستلام تم
                 string cloudKey = File.ReadAllText(Jaltatec.Helpers.AppPaths.GetCloudKeyPath()).Trim();
                 using var httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Add("Cloud-Key", cloudKey);

@@ -9,7 +9,7 @@ namespace Jaltatec.Views
     /// Grid row for one product. Only Quantity raises change notifications, so merging a repeat
     /// scan into an existing row refreshes its cell.
     /// </summary>
-    public class RequestItem : System.ComponentModel.INotifyPropertyChanged
+    public class RequestItem : INotifyPropertyChanged
     {
         private decimal _quantity;
 
