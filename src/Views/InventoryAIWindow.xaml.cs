@@ -294,7 +294,7 @@ namespace Jaltatec.Views
             {
                 var age = today - createdAt;
                 // إذا تم إنشاء المنتج قبل أقل من 30 يوم، نحسب الأيام فقط من تاريخ الإنشاء إلى اليوم
-                if (age.TotalDays < 30)
+                if (age.TotalDays < periodDays)
                 {
                     days = age.TotalDays;
                     if (days < 1) days = 1;
