@@ -78,10 +78,6 @@ namespace Jaltatec.Views
         }
 
         /// <summary>
-        /// Price of one unit (base or large) for a customer tier. Tier names are compared
-        /// case-sensitively, and any other tier string gets SalePrice whatever the unit.
-        /// </summary>
-        /// <summary>
         /// The unit of a saved line is not stored, so a held bill's or quotation's line counts as
         /// large unit when its price equals the product's current LargeUnitSalePrice or its carton
         /// price for the given tier.
@@ -89,6 +85,10 @@ namespace Jaltatec.Views
         private bool IsSavedAsLargeUnit(InvoiceDetail item, string customerTier) =>
             item.Product.HasLargeUnit && (item.UnitTestPrice == item.Product.LargeUnitSalePrice || item.UnitTestPrice == DeterminePrice(item.Product, true, customerTier));
 
+        /// <summary>
+        /// Price of one unit (base or large) for a customer tier. Tier names are compared
+        /// case-sensitively, and any other tier string gets SalePrice whatever the unit.
+        /// </summary>
         private decimal DeterminePrice(Product product, bool isLargeUnit, string customerTier)
         {
             // A missing conversion counts as 1, so the large-unit price then equals the base-unit
@@ -160,7 +160,6 @@ namespace Jaltatec.Views
                         var prod = db.Products.Find(item.ProductID);
                         if (prod != null)
                         {
-                            // 🔥 الاستدعاء الصحيح: 3 متغيرات فقط
                             item.Price = DeterminePrice(prod, item.IsLargeUnit, tier);
                         }
                     }
@@ -168,7 +167,7 @@ namespace Jaltatec.Views
                 CalculateTotal();
             }
 
-            // 3. تحديث القائمة (إصلاح عرض الأسعار)
+            // 3. تحديث القائمة (عرض الأسعار)
             if (CategoriesList.SelectedItem is CategoryDisplay cat)
                 LoadProducts(cat.CategoryID);
             else
@@ -186,10 +185,10 @@ namespace Jaltatec.Views
             {
                 if (_scalePort == null || !_scalePort.IsOpen) return;
 
-                // الخطوة 1: قراءة السطر مرة واحدة فقط
+                // قراءة السطر مرة واحدة فقط
                 string rawData = _scalePort.ReadLine();
 
-                // الخطوة 2: تنظيف البيانات وتحويلها لرقم
+                // تنظيف البيانات وتحويلها لرقم
                 string cleanNumber = System.Text.RegularExpressions.Regex.Replace(rawData, @"[^0-9.]", "");
 
                 // Every character except digits and dots was stripped, so a reading such as "+
@@ -311,7 +310,7 @@ namespace Jaltatec.Views
         }
 
         // =========================================================
-        // 🔥 دالة الطباعة الجديدة والمخصصة للفواتير A4 والمستندات
+        // دالة الطباعة المخصصة للفواتير A4 والمستندات
         // =========================================================
         private void PrintA4Document(int invoiceId, string docType)
         {
@@ -430,7 +429,7 @@ namespace Jaltatec.Views
                 // A name search filters in memory, since IsMatch cannot be translated to SQL.
                 if (searchText != null) productsList = productsList.Where(p => IsMatch(p.ProductName.ToLower(), searchText)).ToList();
 
-                // 4. 🔥 المعالجة الذكية للأسعار 🔥
+                // 4. المعالجة الذكية للأسعار
                 var displayList = new List<POSProductDisplay>();
 
                 foreach (var p in productsList)
@@ -446,7 +445,7 @@ namespace Jaltatec.Views
                         ImagePath = p.ImagePath,
                         ButtonColor = p.ButtonColor,
 
-                        // تخزين الخصائص الجديدة
+                        // تخزين خصائص المنتج
                         IsComposite = p.IsComposite,
                         IsService = p.IsService ?? false,
 
@@ -609,7 +608,7 @@ namespace Jaltatec.Views
 
                 using (var db = new OperaPosDbContext())
                 {
-                    // 1. 🔥 فحص الأوزان (Variable Weight Barcodes: EAN-13) 🔥
+                    // 1. فحص الأوزان (Variable Weight Barcodes: EAN-13)
                     // معادلة EAN-13 للأوزان: 21 (أو 20) XXXXX WWWWW C
                     if (scannedCode.Length == 13 && (scannedCode.StartsWith("21") || scannedCode.StartsWith("20")))
                     {
@@ -631,7 +630,7 @@ namespace Jaltatec.Views
                         }
                     }
 
-                    // 2. 🔥 البحث عن تطابق تام في الباركود (يدعم الصنف الواحد والكرتونة) 🔥
+                    // 2. البحث عن تطابق تام في الباركود (يدعم الصنف الواحد والكرتونة)
                     var product = db.Products.FirstOrDefault(p => p.Barcode == scannedCode ||
                                                                  (p.HasLargeUnit && p.LargeUnitBarcode == scannedCode));
 
@@ -1050,7 +1049,7 @@ namespace Jaltatec.Views
                         // print methods, so a failed print leaves the saved sale in place.
                         transaction.Commit();
 
-                        // 🔥 التحقق من نوع العميل (Wholesale vs Retail) للطباعة
+                        // التحقق من نوع العميل (Wholesale vs Retail) للطباعة
                         if (status == "Completed")
                         {
                             var settings = db.AppSettings.FirstOrDefault();
@@ -1097,7 +1096,7 @@ namespace Jaltatec.Views
                             }
                         }
 
-                        //  الخلفية (لا تهنّل الأمور)
+                        // مزامنة في الخلفية
                         _ = System.Threading.Tasks.Task.Run(async () =>
                         {
                             // Runs fire-and-forget on a pool thread. Any sync failure is swallowed
@@ -1613,7 +1612,7 @@ namespace Jaltatec.Views
                     // 1. حفظ عرض السعر في الجداول مع نوع معاملة "Quotation" (الذي لا يلمس العهدة)
                     var quotationHeader = new InvoiceHeader
                     {
-                        TransactionType = "Quotation", // 🔥 النوع الجديد الخاص بعروض الأسعار
+                        TransactionType = "Quotation", // النوع الخاص بعروض الأسعار
                         InvoiceDate = DateTime.Now,
                         TotalAmount = _grandTotal,
                         DiscountAmount = 0, // لا يوجد خصومات في العرض الخام
@@ -1641,7 +1640,7 @@ namespace Jaltatec.Views
                     }
                     db.SaveChanges();
 
-                    // 3. الطباعة باستخدام نفس الدالة التي استخدمناها (بإضافة نوع Quotation للمحرك)
+                    // 3. الطباعة بدالة A4 نفسها بنوع Quotation
                     PrintA4Document(quotationHeader.InvoiceId, "Quotation");
 
                     // This message shows even when printing was cancelled or failed, because the
@@ -1666,7 +1665,7 @@ namespace Jaltatec.Views
         /// </summary>
         private void LoadQuotationIntoCart(int quotationId)
         {
-            // 🔥 حماية: إذا كان يوجد منتجات في السلة الحالية، نسأل المستخدم قبل المسح
+            // حماية: إذا كان يوجد منتجات في السلة الحالية، نسأل المستخدم قبل المسح
             if (_cartItems.Count > 0)
             {
                 if (MessageBox.Show("يوجد منتجات في السلة الحالية. استدعاء عرض السعر سيمسح السلة الحالية.\nهل تريد المتابعة؟", "تنبيه", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
@@ -1736,7 +1735,7 @@ namespace Jaltatec.Views
         }
     }
 
-    // 🔥 Class مساعد جديد لعرض التصنيف مع الأسماء الصحيحة
+    // Class مساعد لعرض التصنيف
     public class CategoryDisplay
     {
         public int CategoryID { get; set; }  // لضمان وصول الحدث الصحيح
