@@ -189,7 +189,7 @@ namespace Jaltatec.Views
                 string rawData = _scalePort.ReadLine();
 
                 // تنظيف البيانات وتحويلها لرقم
-                string cleanNumber = System.Text.RegularExpressions.Regex.Replace(rawData, @"[^0-9.]", "");
+                string cleanNumber = Regex.Replace(rawData, @"[^0-9.]", "");
 
                 // Every character except digits and dots was stripped, so a reading such as "+
                 // 1.250kg" becomes 1.250. TryParse follows the current culture's number format. A
@@ -318,7 +318,7 @@ namespace Jaltatec.Views
             // errors are shown but never thrown, so the saved record is unaffected.
             try
             {
-                var printDialog = new System.Windows.Controls.PrintDialog();
+                var printDialog = new PrintDialog();
                 if (printDialog.ShowDialog() == true)
                 {
                     // 1. إنشاء الفاتورة وملء بياناتها
@@ -509,7 +509,7 @@ namespace Jaltatec.Views
         }
         private decimal PromptForManualWeight(string productName)
         {
-            System.Windows.Window inputWindow = new System.Windows.Window
+            Window inputWindow = new Window
             {
                 Title = "إدخال الوزن يدوياً",
                 Width = 350,
@@ -517,45 +517,45 @@ namespace Jaltatec.Views
                 WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 WindowStyle = WindowStyle.ToolWindow,
                 Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#1E1E1E"),
-                FlowDirection = System.Windows.FlowDirection.RightToLeft,
+                FlowDirection = FlowDirection.RightToLeft,
                 ResizeMode = ResizeMode.NoResize
             };
 
-            var stack = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
-            var lbl = new System.Windows.Controls.TextBlock
+            var stack = new StackPanel { Margin = new Thickness(20) };
+            var lbl = new TextBlock
             {
                 Text = $"أدخل الوزن المطلوب لـ ({productName})\n(مثال: 0.250 لربع كيلو، أو 1.5):",
                 Foreground = System.Windows.Media.Brushes.White,
-                Margin = new System.Windows.Thickness(0, 0, 0, 15),
+                Margin = new Thickness(0, 0, 0, 15),
                 FontFamily = new System.Windows.Media.FontFamily("Tajawal"),
                 FontSize = 14,
-                TextWrapping = System.Windows.TextWrapping.Wrap
+                TextWrapping = TextWrapping.Wrap
             };
 
-            var txtInput = new System.Windows.Controls.TextBox
+            var txtInput = new TextBox
             {
                 FontSize = 24,
                 Height = 60,
-                FontWeight = System.Windows.FontWeights.Bold,
+                FontWeight = FontWeights.Bold,
                 TextAlignment = TextAlignment.Center,
                 Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#252525"),
                 Foreground = System.Windows.Media.Brushes.White,
                 BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#FF6B00"),
-                BorderThickness = new System.Windows.Thickness(1)
+                BorderThickness = new Thickness(1)
             };
 
-            var btnOk = new System.Windows.Controls.Button
+            var btnOk = new Button
             {
                 Content = "تأكيد الإضافة ➕",
                 Height = 45,
-                Margin = new System.Windows.Thickness(0, 15, 0, 0),
+                Margin = new Thickness(0, 15, 0, 0),
                 Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#00C851"),
                 Foreground = System.Windows.Media.Brushes.White,
                 FontFamily = new System.Windows.Media.FontFamily("Tajawal"),
-                FontWeight = System.Windows.FontWeights.Bold,
+                FontWeight = FontWeights.Bold,
                 FontSize = 16,
-                Cursor = System.Windows.Input.Cursors.Hand,
-                BorderThickness = new System.Windows.Thickness(0)
+                Cursor = Cursors.Hand,
+                BorderThickness = new Thickness(0)
             };
 
             decimal enteredWeight = 0;
@@ -576,7 +576,7 @@ namespace Jaltatec.Views
             };
 
             // Enter goes through the same click handler, so it is validated the same way.
-            txtInput.KeyDown += (s, ev) => { if (ev.Key == Key.Enter) btnOk.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Button.ClickEvent)); };
+            txtInput.KeyDown += (s, ev) => { if (ev.Key == Key.Enter) btnOk.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
 
             stack.Children.Add(lbl);
             stack.Children.Add(txtInput);
@@ -1141,7 +1141,7 @@ namespace Jaltatec.Views
         {
             try
             {
-                System.Windows.Controls.PrintDialog printDialog = new System.Windows.Controls.PrintDialog();
+                PrintDialog printDialog = new PrintDialog();
 
                 bool printerFound = false;
                 var defaultPrinterName = Jaltatec.Properties.Settings.Default.DefaultPrinter;
@@ -1165,7 +1165,7 @@ namespace Jaltatec.Views
                 }
 
                 // The drawer is opened on the same queue the receipt goes to.
-                Jaltatec.Helpers.CashDrawer.Open(printDialog.PrintQueue.FullName);
+                CashDrawer.Open(printDialog.PrintQueue.FullName);
 
                 var receiptTemplate = new ReceiptTemplate();
                 string cashierName = App.CurrentUser != null ? App.CurrentUser.Username : "Admin";
@@ -1228,7 +1228,7 @@ namespace Jaltatec.Views
                             ConversionFactor = isLargeUnit ? (item.Product.LargeUnitConversion ?? 1) : 1,
                             UnitName = isLargeUnit ? (item.Product.LargeUnitName ?? "كرتونة") : (item.Product.BaseUnitName ?? "قطعة"),
                             Price = item.UnitTestPrice,
-                            Quantity = (decimal)item.Quantity,
+                            Quantity = item.Quantity,
                             CostPrice = item.Product.PurchasePrice
                         });
                     }
@@ -1523,7 +1523,7 @@ namespace Jaltatec.Views
                 return;
             }
 
-            var win = new System.Windows.Window
+            var win = new Window
             {
                 Title = "استلام دفعة من عميل",
                 Width = 800,
