@@ -107,7 +107,7 @@ namespace Jaltatec.Views
                             Quantity = item.Quantity.ToString("0.##"),
                             UnitPrice = item.UnitTestPrice,
                             TotalPrice = item.TotalPrice.Value,
-                            // هنا السحر: إذا كان أمر تسليم، تختفي الأسعار
+                            // إذا كان أمر تسليم، تختفي الأسعار
                             PriceVisibility = isDeliveryNote ? Visibility.Collapsed : Visibility.Visible
                         });
                     }

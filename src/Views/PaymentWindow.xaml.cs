@@ -116,7 +116,7 @@ namespace Jaltatec.Views
 
                 CalculateForeignRequired();
 
-                // 🌟 USABILITY MAGIC: Pre-fill foreign amount with the exact required amount
+                // Pre-fill foreign amount with the exact required amount
                 if (selectedCurrency.Code != "LOCAL" && decimal.TryParse(txtForeignRequired.Text, out decimal reqAmt))
                 {
                     // This assignment fires ForeignCurrencyInput_TextChanged, which sets cash to
@@ -206,7 +206,7 @@ namespace Jaltatec.Views
 
             txtNetTotal.Text = $"{App.CurrencySymbol} {NetTotal:N2}";
 
-            // 🌟 SMART AUTO-FILLING
+            // Auto-filling
             txtCashPay.Text = NetTotal.ToString("0.00");
             txtCardPay.Text = "0.00";
             txtCreditPay.Text = "0.00";

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Microsoft.EntityFrameworkCore;
-using Jaltatec.Models; // <--- ضروري جداً للوصول للداتا بيز
+using Jaltatec.Models; // للوصول للداتا بيز
 
 namespace Jaltatec.Views
 {
@@ -14,7 +14,7 @@ namespace Jaltatec.Views
         public ReceiptTemplate()
         {
             InitializeComponent();
-            LoadCompanyInfo(); // <--- تحميل البيانات عند البناء
+            LoadCompanyInfo(); // تحميل البيانات عند البناء
         }
 
         // دالة لسحب بيانات الشركة الحقيقية
