@@ -203,13 +203,13 @@ namespace Jaltatec.Views
                     }
 
                     // --- 4. الطباعة ---
-                    string cName = App.CurrentUser != null ? App.CurrentUser.Username : "كاشير";
+                    string cashierName = App.CurrentUser != null ? App.CurrentUser.Username : "كاشير";
                     // This relies on the label still holding its exact XAML default text when
                     // there were no foreign payments, in which case the report prints "-".
                     // Changing either text breaks the match.
                     string foreignText = lblForeignCurrencies.Text == "لا توجد دفعات أجنبية" ? "-" : lblForeignCurrencies.Text;
 
-                    PrintShiftReport(shift, cName, _expectedCash, actualCash, totalWithdrawals, totalCreditSales, totalReturns, invoicesInShift, withdrawals, foreignText);
+                    PrintShiftReport(shift, cashierName, _expectedCash, actualCash, totalWithdrawals, totalCreditSales, totalReturns, invoicesInShift, withdrawals, foreignText);
                 }
             }
 
@@ -256,8 +256,8 @@ namespace Jaltatec.Views
                 // Measure at the printable width with unbounded height so the report grows to its
                 // full length. Then Arrange at that size, because PrintVisual prints the visual as
                 // it is laid out.
-                report.Measure(new System.Windows.Size(printDlg.PrintableAreaWidth, double.PositiveInfinity));
-                report.Arrange(new System.Windows.Rect(new System.Windows.Point(0, 0), report.DesiredSize));
+                report.Measure(new Size(printDlg.PrintableAreaWidth, double.PositiveInfinity));
+                report.Arrange(new Rect(new Point(0, 0), report.DesiredSize));
 
                 printDlg.PrintVisual(report, $"Z-Report Shift #{shift.ShiftId}");
             }
