@@ -1738,7 +1738,7 @@ namespace Jaltatec.Views
     // Class مساعد لعرض التصنيف
     public class CategoryDisplay
     {
-        public int CategoryID { get; set; }  // لضمان وصول الحدث الصحيح
+        public int CategoryID { get; set; }
         public string CategoryName { get; set; }
     }
 }
